@@ -1,0 +1,12 @@
+namespace Dorveren.LN.Transfer.LN
+{
+    /// <summary>
+    /// INITIAL holds until the first outcome is known.
+    /// </summary>
+    public enum ConnectionStatus
+    {
+        INITIAL,
+        GOOD,
+        BAD
+    }
+}
