@@ -182,7 +182,7 @@ namespace Dorveren.LN.Transfer
                     }
                     catch (Exception ex)
                     {
-                        log.Fatal(connectionID, string.Format(connectionID, "Unexpected error in main loop of ConnectionAgent (ID = '{0}')", connectionID), ex);
+                        log.Fatal(connectionID, string.Format("Unexpected error in main loop of ConnectionAgent (ID = '{0}')", connectionID), ex);
                         // Blocks this thread for 60 s after any failure, so a repeating error is
                         // logged at most about once a minute.
                         Task.Delay(60000).Wait();
@@ -415,7 +415,7 @@ namespace Dorveren.LN.Transfer
                     }
                     catch (Exception ex)
                     {
-                        log.Fatal(connectionID, string.Format(connectionID, "Unexpected error in poll S3 loop of ConnectionAgent (ID = '{0}')", connectionID), ex);
+                        log.Fatal(connectionID, string.Format("Unexpected error in poll S3 loop of ConnectionAgent (ID = '{0}')", connectionID), ex);
                         Task.Delay(60000).Wait();
                     }
                 }
@@ -454,7 +454,7 @@ namespace Dorveren.LN.Transfer
                     }
                     catch (Exception ex)
                     {
-                        log.Fatal(connectionID, string.Format(connectionID, "Unexpected error in poll S3 loop of ConnectionAgent (ID = '{0}')", connectionID), ex);
+                        log.Fatal(connectionID, string.Format("Unexpected error in poll S3 loop of ConnectionAgent (ID = '{0}')", connectionID), ex);
                         Task.Delay(60000).Wait();
                     }
                 }
@@ -1066,7 +1066,7 @@ namespace Dorveren.LN.Transfer
             {
                 // Any failure here, including a storage type with no handler, counts as "not
                 // present".
-                FileTransferFolder folder = await fileTransferHandlers[type].CheckFolderAsync(folderPath);
+                FolderStatus folder = await fileTransferHandlers[type].CheckFolderAsync(folderPath);
                 if (folder.Exists)
                 {
                     return true;
@@ -1318,7 +1318,7 @@ namespace Dorveren.LN.Transfer
             {
                 // An exclusive append open fails while another process holds the file. Missing
                 // write rights also count as "locked".
-                using (File.Open(file, FileMode.Append, FileAccess.Write, FileShare.None))
+                using (File.Open(file, FileMode.Append, FileAccess.Write, System.IO.FileShare.None))
                 {
                     return false; // no exception: the file is not locked
                 }

@@ -22,6 +22,11 @@ namespace Dorveren.LN.Transfer
 
         private static readonly SecureLogger log = SecureLogManager.GetLogger(typeof(LNTransferAgent));
 
+        /// <summary>
+        /// Log message texts by id.
+        /// </summary>
+        public static readonly MessageResources RESOURCES = new MessageResources();
+
         Mutex mutex = new Mutex();
         /// <summary>
         /// Every caller gets the singleton's mutex; disposing the singleton disposes this mutex

@@ -63,3 +63,54 @@ namespace Dorveren.LN.Transfer.LN
     {
     }
 }
+
+namespace Dorveren.LN.Transfer.LN
+{
+    /// <summary>
+    /// The answer names the copy in the download area.
+    /// </summary>
+    [XmlType("copyAppDataFileToDownloadRequest")]
+    public class CopyAppDataFileToDownloadRequest : LNRequest
+    {
+        public String file;
+    }
+
+    [XmlType("copyAppDataFileToDownloadResponse")]
+    public class CopyAppDataFileToDownloadResponse : LNResponse
+    {
+        public String file;
+    }
+
+    [XmlType("copyAppDataFileToS3Request")]
+    public class CopyAppDataFileToS3Request : LNRequest
+    {
+        public String file;
+    }
+
+    [XmlType("copyAppDataFileToS3Response")]
+    public class CopyAppDataFileToS3Response : LNResponse
+    {
+    }
+
+    [XmlType("createAppDataFolderRequest")]
+    public class CreateAppDataFolderRequest : LNRequest
+    {
+        public String path;
+    }
+
+    [XmlType("checkAppDataFolderRequest")]
+    public class CheckAppDataFolderRequest : LNRequest
+    {
+        public String path;
+    }
+
+    /// <summary>
+    /// 1 for yes, 0 for no.
+    /// </summary>
+    [XmlType("checkAppDataFolderResponse")]
+    public class CheckAppDataFolderResponse : LNResponse
+    {
+        public Int32 exists;
+        public Int32 writable;
+    }
+}

@@ -51,7 +51,7 @@ namespace Dorveren.LN.Transfer.LN
         /// </summary>
         public bool NeedsInitialization
         {
-            get { return status == ConnectionStatus.UNINITIALIZED || suggestedAction == SuggestedAction.RESTART_CLIENT; }
+            get { return status == ConnectionStatus.INITIAL || suggestedAction == SuggestedAction.RESTART_CLIENT; }
         }
         public bool NeedsClose
         {

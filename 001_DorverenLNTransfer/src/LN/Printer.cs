@@ -51,3 +51,51 @@ namespace Dorveren.LN.Transfer.LN
         public PrinterInfo[] printerList;
     }
 }
+
+namespace Dorveren.LN.Transfer.LN
+{
+    [XmlType("getPrintItemsInfoRequest")]
+    public class GetPrintItemsInfoRequest : LNRequest
+    {
+        public PrinterInfo[] printerList;
+    }
+
+    [XmlType("getPrintItemsInfoResponse")]
+    public class GetPrintItemsInfoResponse : LNResponse
+    {
+        public LNItemInfo[] printItems;
+    }
+
+    /// <summary>
+    /// The answer names the temp file on the server that holds the item.
+    /// </summary>
+    [XmlType("getPrintItemFilenameRequest")]
+    public class GetPrintItemFilenameRequest : LNRequest
+    {
+        public LNItemInfo printItem;
+    }
+
+    [XmlType("getPrintItemFilenameResponse")]
+    public class GetPrintItemFilenameResponse : LNResponse
+    {
+        public LNItemInfo printItem;
+    }
+
+    [XmlType("getPrintItemContentRequest")]
+    public class GetPrintItemContentRequest : LNRequest
+    {
+        public LNItemInfo printItem;
+    }
+
+    [XmlType("getPrintItemContentResponse")]
+    public class GetPrintItemContentResponse : LNResponse
+    {
+        public LNItemInfo printItem;
+    }
+
+    [XmlType("changePrintItemStatusRequest")]
+    public class ChangePrintItemStatusRequest : LNRequest
+    {
+        public LNItemInfo printItem;
+    }
+}
