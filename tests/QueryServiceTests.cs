@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Printing;
 using System.ServiceModel;
 using Xunit;
@@ -92,6 +93,73 @@ namespace Dorveren.LN.Transfer.Tests
 
             Assert.Equal(PrintQueueStatus.None, client.GetPrinterStatus(queue));
             Assert.Equal(PrintQueueStatus.NotAvailable, client.GetPrinterStatus(queue + @"\missing"));
+        }
+
+        [Fact]
+        public void TestConnectionGivesTheErrorOfEachFailure()
+        {
+            using (LNServerStandIn ln = new LNServerStandIn())
+            {
+                Assert.Null(client.TestConnection(ln.ConnectionData()));
+                Assert.StartsWith("Unauthorized", client.TestConnection(ln.ConnectionData(Adapter4Erp.impl.util.encryption.PasswordEncryption.getEncryptionPassword("wrong"))));
+                Assert.Contains("Unknown environment 'prod'", client.TestConnection(ln.ConnectionData(environment: "prod")));
+                LNConnectionData nothingListens = ln.ConnectionData();
+                nothingListens.BaseURL = "http://localhost:9/";
+                Assert.NotNull(client.TestConnection(nothingListens));
+            }
+        }
+
+        [Fact]
+        public void TestConnectionWithOAuth2GetsATokenFromTheIonapiTokenEndpoint()
+        {
+            using (LNServerStandIn ln = new LNServerStandIn())
+            {
+                string ionapi = "{\"ti\":\"T_PRD\",\"ci\":\"cid\",\"cs\":\"%CS%\",\"pu\":\"" + ln.Url + "T_PRD/as/\",\"ot\":\"token.oauth2\",\"saak\":\"lnuser\",\"sask\":\"secret\",\"iu\":\"" + ln.Url + "\"}";
+                LNConnectionData data = new LNConnectionData("OAuth2", null, "test", null, null, null, ionapi.Replace("%CS%", "csecret"), "Q", 60, 5, "");
+
+                Assert.Null(client.TestConnection(data));
+                Assert.True(ln.WaitFor("POST token.oauth2  -> 200", 1));
+                data.IonapiJson = ionapi.Replace("%CS%", "wrong");
+                Assert.NotNull(client.TestConnection(data));
+            }
+        }
+
+        [Fact]
+        public void AvailablePrintersAreThePrintersOfLN()
+        {
+            using (LNServerStandIn ln = new LNServerStandIn())
+            {
+                File.WriteAllText(Path.Combine(ln.Data, "printers.txt"), "\\\\printsrv\\laser1 Laser\n\\\\printsrv\\laser2\n");
+
+                Assert.Equal(new[] { "\\\\printsrv\\laser1", "\\\\printsrv\\laser2" }, client.GetAvailablePrinters(ln.ConnectionData()).ToArray());
+            }
+        }
+
+        [Fact]
+        public void RemoteFoldersAreListedCreatedAndChecked()
+        {
+            using (LNServerStandIn ln = new LNServerStandIn())
+            {
+                File.WriteAllText(ln.AppData("invoices/out/a.pdf"), "a");
+
+                Assert.True(client.CreateRemoteFolder(ln.ConnectionData(), "invoices/done"));
+                Assert.Equal(new[] { "done", "out" }, client.ListRemoteFolders(ln.ConnectionData(), "invoices").OrderBy(f => f).ToArray());
+                FolderStatus status = client.CheckRemoteFolder(ln.ConnectionData(), "invoices/done");
+                Assert.True(status.Exists && status.IsWritable);
+                status = client.CheckRemoteFolder(ln.ConnectionData(), "invoices/missing");
+                Assert.False(status.Exists || status.IsUnknown);
+            }
+        }
+
+        [Fact]
+        public void CheckRemoteFolderReportsAMissingFileTransferLibrary()
+        {
+            using (LNServerStandIn ln = new LNServerStandIn("--no-file-transfer"))
+            {
+                FolderStatus status = client.CheckRemoteFolder(ln.ConnectionData(), "invoices");
+
+                Assert.True(status.LibraryUnavailable && status.IsUnknown);
+            }
         }
     }
 }

@@ -269,7 +269,7 @@ namespace Dorveren.LN.Transfer
             try
             {
                 LNFileTransferHandler handler = new LNFileTransferHandler(conn);
-                FolderStatus status = handler.CheckFolderAsync(folderPath).Result;
+                FolderStatus status = handler.CheckFolderAsync(folderPath).GetAwaiter().GetResult();
                 status.UseS3 = 0;
                 return status;
             }
@@ -303,13 +303,13 @@ namespace Dorveren.LN.Transfer
 
                 if (!handler.UseS3())
                 {
-                    FolderStatus status = handler.CheckFolderAsync(folderPath).Result;
+                    FolderStatus status = handler.CheckFolderAsync(folderPath).GetAwaiter().GetResult();
                     status.UseS3 = 0;
                     return status;
                 }
 
                 S3FileTransferHandler s3Handler = new S3FileTransferHandler(conn);
-                return s3Handler.CheckFolderAsync(folderPath).Result;
+                return s3Handler.CheckFolderAsync(folderPath).GetAwaiter().GetResult();
             }
             catch (LibraryUnavailableException)
             {
