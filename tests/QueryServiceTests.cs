@@ -161,5 +161,20 @@ namespace Dorveren.LN.Transfer.Tests
                 Assert.True(status.LibraryUnavailable && status.IsUnknown);
             }
         }
+
+        [Fact]
+        public void UploadPrintersHandsBackWhatTheActiveDirectorySearchGives()
+        {
+            using (LNServerStandIn ln = new LNServerStandIn())
+            {
+                // Mono cannot reach the Active Directory forest, so nothing reaches LN and the
+                // message comes back as it went.
+                string message = "unchanged";
+                client.UploadPrinters(ln.ConnectionData(), ref message);
+
+                Assert.Equal("unchanged", message);
+                Assert.DoesNotContain(ln.Lines, l => l.Contains("uploadPrinters"));
+            }
+        }
     }
 }

@@ -62,6 +62,18 @@ namespace Dorveren.LN.Transfer.Tests
             return false;
         }
 
+        public static bool WaitUntil(Func<bool> condition, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Thread.Sleep(200);
+            }
+            return true;
+        }
+
         /// <summary>
         /// Writes the LNTransferConfig.xml that the service loads on start.
         /// </summary>

@@ -14,18 +14,6 @@ namespace Dorveren.LN.Transfer.Tests
     /// </summary>
     public class TransferFolderTests
     {
-        private static bool WaitUntil(Func<bool> condition, int seconds = 30)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.Now > end)
-                    return false;
-                Thread.Sleep(200);
-            }
-            return true;
-        }
-
         [Fact]
         public void DownloadFolderFetchesFilesThatPassTheFilterAndArchivesThemInLN()
         {
@@ -44,7 +32,7 @@ namespace Dorveren.LN.Transfer.Tests
                 service.Start();
                 try
                 {
-                    Assert.True(WaitUntil(() => File.Exists(ln.AppData("done/sub/b.PDF")) && File.Exists(ln.AppData("done/a.pdf"))));
+                    Assert.True(TestSupport.WaitUntil(() => File.Exists(ln.AppData("done/sub/b.PDF")) && File.Exists(ln.AppData("done/a.pdf"))));
                 }
                 finally
                 {
@@ -76,12 +64,12 @@ namespace Dorveren.LN.Transfer.Tests
                 service.Start();
                 try
                 {
-                    Assert.True(WaitUntil(() => !File.Exists(ln.AppData("in/a.pdf"))));
+                    Assert.True(TestSupport.WaitUntil(() => !File.Exists(ln.AppData("in/a.pdf"))));
                     Assert.Equal("a", File.ReadAllText(Path.Combine(target, "a.pdf")));
                     Assert.Single(Directory.GetFiles(Path.Combine(ln.Data, "temp")).Where(f => f != lockFile));
 
                     File.Delete(lockFile);
-                    Assert.True(WaitUntil(() => Directory.GetFiles(Path.Combine(ln.Data, "temp")).Length == 0, 20));
+                    Assert.True(TestSupport.WaitUntil(() => Directory.GetFiles(Path.Combine(ln.Data, "temp")).Length == 0, 20));
                 }
                 finally
                 {
@@ -131,7 +119,7 @@ namespace Dorveren.LN.Transfer.Tests
                     service.Start();
                     try
                     {
-                        Assert.True(WaitUntil(() => File.Exists(Path.Combine(archive, "sub", "o2.xml")) && File.Exists(Path.Combine(archive, "o1.xml"))));
+                        Assert.True(TestSupport.WaitUntil(() => File.Exists(Path.Combine(archive, "sub", "o2.xml")) && File.Exists(Path.Combine(archive, "o1.xml"))));
                     }
                     finally
                     {

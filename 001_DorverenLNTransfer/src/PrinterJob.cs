@@ -81,7 +81,12 @@ namespace Dorveren.LN.Transfer
                             nextStep = STEP_LN_DONE;
                     }
                     else
+                    {
+                        // LN learns why; the job ends here.
                         ErrorMessage = result.ErrorMessage;
+                        await UpdateItemStatus(ItemStatus.Failed, result.ErrorMessage);
+                        Status = JobStatus.FAILED;
+                    }
                     break;
                 case STEP_POSTPROCESS:
                     // Passes the queue as an argument; the printer's implementation decides how to

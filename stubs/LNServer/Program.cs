@@ -5,11 +5,13 @@
 //   temp/                    the temp area for uploads and downloads; while a file temp/locked
 //                            exists, deleting from the download area fails
 //   printers.txt             the printers LN knows, one a line: UNC path, then a description
-//   printitems/QUEUE/FILE    a print item for the printer whose UNC path ends in \QUEUE; its
+//   printitems/QUEUE/FILE    a print item for the printer or share whose path ends in QUEUE; its
 //                            status is in FILE.status ("in.progress", "done" or "failed: reason"),
 //                            no status file means new
 // Usage: LNServer.exe --port N --data FOLDER --user NAME --password SECRET [--environment NAME]
-//        [--client-id ID --client-secret SECRET] [--protocol N] [--no-file-transfer]
+//        [--client-id ID --client-secret SECRET] [--protocol N] [--no-file-transfer] [--no-download]
+// --no-file-transfer leaves out the file transfer library; --no-download refuses downloads from
+// the temp area.
 // Basic credentials are the user and password; OAuth2 clients get a bearer token from
 // POST .../token.oauth2 (password grant with the client and the user as service account keys).
 // Every request is written to standard output.
@@ -82,9 +84,16 @@ namespace LNServer
                 answer = Encoding.UTF8.GetBytes(ex.ToString());
             }
             Console.WriteLine("{0} {1} {2} -> {3}", request.HttpMethod, call, request.Url.Query, status);
-            context.Response.StatusCode = status;
-            context.Response.OutputStream.Write(answer, 0, answer.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = status;
+                context.Response.OutputStream.Write(answer, 0, answer.Length);
+                context.Response.Close();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Answer not sent: {0}", ex.Message);
+            }
         }
 
         static byte[] Answer(string call, HttpListenerRequest request, ref int status)
@@ -138,10 +147,10 @@ namespace LNServer
                     return Text(name);
                 case "download":
                     string path = Path.Combine(temp, query["file"]);
-                    if (!File.Exists(path))
+                    if (!File.Exists(path) || Option("no-download") != null)
                     {
-                        status = 404;
-                        return Text("No temp file " + query["file"]);
+                        status = 500;
+                        return ServerError(3, "Cannot download temp file " + query["file"]);
                     }
                     return File.ReadAllBytes(path);
                 case "execute":
@@ -211,7 +220,7 @@ namespace LNServer
             { "getBackendInfo", (i, o) => { o.Add(new XElement("backendInfo", new XElement("protocolVersion", Option("protocol", "3")), new XElement("isMTCloud", "false"))); return null; } },
             { "getPrinters", (i, o) => { o.Add(new XElement("printerList", Printers().Select(p => new XElement("printer", new XElement("id", p.Key), new XElement("desc", p.Value))))); return null; } },
             { "uploadPrinters", (i, o) => { File.WriteAllLines(Path.Combine(data, "printers.txt"), i.Descendants("printer").Select(p => ((string)p.Element("id") + " " + (string)p.Element("desc")).Trim())); return null; } },
-            { "getPrintItemsInfo", (i, o) => { foreach (XElement p in i.Descendants("id")) askedPrinters[Queue(p.Value)] = p.Value; o.Add(new XElement("printItems", i.Descendants("id").SelectMany(p => Items().Where(item => item.Queue == Queue(p.Value) && item.Status == "new")).Select(item => item.Info(item.Name)))); return null; } },
+            { "getPrintItemsInfo", (i, o) => { foreach (XElement p in i.Descendants("id")) askedPrinters[Queue(p.Value)] = p.Value; o.Add(new XElement("printItems", i.Descendants("id").SelectMany(p => Items().Where(item => item.Queue == Queue(p.Value) && item.Status == "new")).Select(item => item.Info(item.Name, "lnItemInfo")))); return null; } },
             { "getPrintItemFilename", (i, o) => { PrintItem item = FindItem(i); string copy = Guid.NewGuid().ToString("N"); File.Copy(item.File, Path.Combine(temp, copy)); o.Add(item.Info(copy)); return null; } },
             { "getPrintItemContent", (i, o) => { PrintItem item = FindItem(i); XElement info = item.Info(item.Name); info.Add(new XElement("content", Convert.ToBase64String(File.ReadAllBytes(item.File)))); o.Add(info); return null; } },
             { "changePrintItemStatus", (i, o) => { PrintItem item = FindItem(i); string reason = (string)i.Element("printItem").Element("failureReason"); File.WriteAllText(item.File + ".status", (string)i.Element("printItem").Element("status") + (reason != null ? ": " + reason : "")); return null; } },
@@ -320,9 +329,9 @@ namespace LNServer
             public string File, Name, Queue, Printer, Status;
             public int CreationDate, Sequence;
 
-            public XElement Info(string filename)
+            public XElement Info(string filename, string element = "printItem")
             {
-                return new XElement("printItem",
+                return new XElement(element,
                     new XElement("id", new XElement("creationdate", CreationDate), new XElement("sequence", Sequence)),
                     new XElement("printer", Printer), new XElement("filename", filename),
                     new XElement("originalFilename", Name), new XElement("status", Status));
@@ -331,7 +340,7 @@ namespace LNServer
 
         static string Queue(string printer)
         {
-            return printer.Substring(printer.LastIndexOf('\\') + 1);
+            return printer.Substring(printer.LastIndexOfAny(new[] { '\\', '/' }) + 1);
         }
 
         /// <summary>

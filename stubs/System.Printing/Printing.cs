@@ -2,8 +2,8 @@
 // A queue "\\server\queue" is the folder that UNC path names on this machine (\\tmp\lnt\laser1 is
 // /tmp/lnt/laser1 on Linux); a queue of the local print server is a folder under the spool root,
 // appSetting "printSpoolRoot" (default "spool" under the working directory). A missing folder is
-// NotAvailable, a file named "offline" or "error" in it sets that status, and each job is a file
-// written into the folder.
+// a queue that does not exist, a file named "offline" or "error" in it sets that status, and each
+// job is a file written into the folder.
 using System.Configuration;
 using System.IO;
 using System.Threading;
@@ -94,14 +94,14 @@ namespace System.Printing
         public PrintQueue(PrintServer printServer, string printQueueName, PrintQueueIndexedProperty[] propertyFilter)
         {
             folder = Path.Combine(printServer.Folder, Path.DirectorySeparatorChar == '/' ? printQueueName.Replace('\\', '/') : printQueueName);
+            if (!Directory.Exists(folder))
+                throw new PrintQueueException("Print queue '" + printQueueName + "' does not exist");
         }
 
         public PrintQueueStatus QueueStatus
         {
             get
             {
-                if (!Directory.Exists(folder))
-                    return PrintQueueStatus.NotAvailable;
                 if (File.Exists(Path.Combine(folder, "error")))
                     return PrintQueueStatus.Error;
                 if (File.Exists(Path.Combine(folder, "offline")))
@@ -110,14 +110,8 @@ namespace System.Printing
             }
         }
 
-        /// <summary>
-        /// A queue that is not ready refuses the job.
-        /// </summary>
         public PrintSystemJobInfo AddJob(string jobName)
         {
-            PrintQueueStatus status = QueueStatus;
-            if (status != PrintQueueStatus.None)
-                throw new PrintQueueException("Print queue '" + folder + "' is " + status);
             string name = string.Format("{0:yyyyMMddHHmmssfff}-{1}-{2}.prn", DateTime.Now, Interlocked.Increment(ref jobNumber), jobName.Replace(' ', '_'));
             return new PrintSystemJobInfo(new FileStream(Path.Combine(folder, name), FileMode.CreateNew));
         }

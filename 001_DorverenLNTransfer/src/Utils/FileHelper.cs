@@ -11,8 +11,6 @@ namespace Dorveren.LN.Transfer.Utils
         /// </summary>
         public static string CreateUniqueEmptyFile(string path)
         {
-            string folder = Path.GetDirectoryName(path);
-            string name = Path.GetFileNameWithoutExtension(path);
             string extension = Path.GetExtension(path);
             string candidate = path;
             for (int i = 1; ; i++)
@@ -27,7 +25,7 @@ namespace Dorveren.LN.Transfer.Utils
                 }
                 catch (IOException) when (File.Exists(candidate))
                 {
-                    candidate = Path.Combine(folder, string.Format("{0}({1}){2}", name, i, extension));
+                    candidate = string.Format("{0}({1}){2}", path.Substring(0, path.Length - extension.Length), i, extension);
                 }
             }
         }
