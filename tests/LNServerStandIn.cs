@@ -24,6 +24,7 @@ namespace Dorveren.LN.Transfer.Tests
         private readonly List<string> lines = new List<string>();
 
         public string Data { get; private set; }
+        public string Arguments { get; private set; }
         public string Url { get; private set; }
 
         public LNServerStandIn(string extraArguments = "")
@@ -31,6 +32,7 @@ namespace Dorveren.LN.Transfer.Tests
             Data = TestSupport.NewFolder();
             int port = nextPort++;
             Url = "http://localhost:" + port + "/";
+            Arguments = extraArguments;
             string exe = Path.Combine(TestSupport.BinFolder, "..", "..", "bin", "LNServer.exe");
             process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" --port {1} --data \"{2}\" --user {3} --password {4} --environment test --client-id cid --client-secret csecret {5}", exe, port, Data, USER, PASSWORD, extraArguments))
             {
@@ -70,9 +72,9 @@ namespace Dorveren.LN.Transfer.Tests
             return file;
         }
 
-        public LNConnectionData ConnectionData(string password = ENCRYPTED_PASSWORD, string environment = "test")
+        public LNConnectionData ConnectionData(string password = ENCRYPTED_PASSWORD, string environment = "test", string name = "Q")
         {
-            return new LNConnectionData("Basic", Url, environment, USER, password, null, null, "Q", 60, 5, "");
+            return new LNConnectionData("Basic", Url, environment, USER, password, null, null, name, 60, 5, "");
         }
 
         /// <summary>

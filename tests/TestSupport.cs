@@ -77,11 +77,11 @@ namespace Dorveren.LN.Transfer.Tests
         /// <summary>
         /// Writes the LNTransferConfig.xml that the service loads on start.
         /// </summary>
-        public static void WriteConfig(string connections)
+        public static void WriteConfig(string connections, string rootAttributes = "")
         {
             string folder = Path.Combine(BinFolder, "config");
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "LNTransferConfig.xml"), "<cloudPrinting>" + connections + "</cloudPrinting>");
+            File.WriteAllText(Path.Combine(folder, "LNTransferConfig.xml"), "<cloudPrinting " + rootAttributes + ">" + connections + "</cloudPrinting>");
         }
 
         public static string NewFolder()

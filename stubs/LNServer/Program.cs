@@ -14,6 +14,7 @@
 // the temp area.
 // Basic credentials are the user and password; OAuth2 clients get a bearer token from
 // POST .../token.oauth2 (password grant with the client and the user as service account keys).
+// With --s3 it is an LN on the multi-tenant cloud: see S3.cs.
 // Every request is written to standard output.
 using System;
 using System.Collections.Concurrent;
@@ -28,7 +29,7 @@ using System.Xml.Linq;
 
 namespace LNServer
 {
-    class Program
+    partial class Program
     {
         const string PRINT_LIBRARY = "ttdllsvcprint";
         const string FILE_TRANSFER_LIBRARY = "ttdllsvcfilexf";
@@ -54,6 +55,10 @@ namespace LNServer
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", Option("port", "8312")));
             listener.Prefixes.Add(string.Format("http://localhost:{0}/", Option("port", "8312")));
             listener.Start();
+            if (Option("s3") != null)
+            {
+                StartS3();
+            }
             Console.WriteLine("LN server stand-in listening on port {0}, data in {1}", Option("port", "8312"), data);
             while (true)
             {
@@ -217,13 +222,15 @@ namespace LNServer
 
         static readonly Dictionary<string, Func<XElement, XElement, object>> PrintFunctions = new Dictionary<string, Func<XElement, XElement, object>>
         {
-            { "getBackendInfo", (i, o) => { o.Add(new XElement("backendInfo", new XElement("protocolVersion", Option("protocol", "3")), new XElement("isMTCloud", "false"))); return null; } },
+            { "getBackendInfo", (i, o) => { o.Add(BackendInfo()); return null; } },
             { "getPrinters", (i, o) => { o.Add(new XElement("printerList", Printers().Select(p => new XElement("printer", new XElement("id", p.Key), new XElement("desc", p.Value))))); return null; } },
             { "uploadPrinters", (i, o) => { File.WriteAllLines(Path.Combine(data, "printers.txt"), i.Descendants("printer").Select(p => ((string)p.Element("id") + " " + (string)p.Element("desc")).Trim())); return null; } },
             { "getPrintItemsInfo", (i, o) => { foreach (XElement p in i.Descendants("id")) askedPrinters[Queue(p.Value)] = p.Value; o.Add(new XElement("printItems", i.Descendants("id").SelectMany(p => Items().Where(item => item.Queue == Queue(p.Value) && item.Status == "new")).Select(item => item.Info(item.Name, "lnItemInfo")))); return null; } },
             { "getPrintItemFilename", (i, o) => { PrintItem item = FindItem(i); string copy = Guid.NewGuid().ToString("N"); File.Copy(item.File, Path.Combine(temp, copy)); o.Add(item.Info(copy)); return null; } },
             { "getPrintItemContent", (i, o) => { PrintItem item = FindItem(i); XElement info = item.Info(item.Name); info.Add(new XElement("content", Convert.ToBase64String(File.ReadAllBytes(item.File)))); o.Add(info); return null; } },
             { "changePrintItemStatus", (i, o) => { PrintItem item = FindItem(i); string reason = (string)i.Element("printItem").Element("failureReason"); File.WriteAllText(item.File + ".status", (string)i.Element("printItem").Element("status") + (reason != null ? ": " + reason : "")); return null; } },
+            { "getFederationToken", (i, o) => { o.Add(FederationToken()); return null; } },
+            { "getTenantData", (i, o) => { o.Add(TenantData()); return null; } },
             { "destroyTempFile", (i, o) => { File.Delete(Path.Combine(temp, (string)i.Element("filename"))); return null; } },
         };
 
@@ -236,6 +243,9 @@ namespace LNServer
             { "copyAppDataFileToDownload", (i, o) => { string copy = Guid.NewGuid().ToString("N"); File.Copy(ExistingFile((string)i.Element("file")), Path.Combine(temp, copy)); o.Add(new XElement("file", copy)); return null; } },
             { "deleteFileFromDownload", (i, o) => { string file = Path.Combine(temp, (string)i.Element("file")); if (File.Exists(Path.Combine(temp, "locked"))) throw new IOException("Temp file " + (string)i.Element("file") + " is in use"); File.Delete(file); return null; } },
             { "moveDownloadToAppDataArchive", (i, o) => { Move(ExistingFile((string)i.Element("src")), (string)i.Element("target") == null ? null : AppData((string)i.Element("target")), false); return null; } },
+            { "copyAppDataFileToS3", (i, o) => { CopyToTempBucket((string)i.Element("file")); return null; } },
+            { "moveS3ToAppDataFolder", (i, o) => { MoveFromTempBucket((string)i.Element("file"), (string)i.Element("rename") == "1"); return null; } },
+            { "moveDownloadToS3Archive", (i, o) => { ArchiveInS3((string)i.Element("src"), (string)i.Element("target")); return null; } },
             { "moveUploadToAppDataFolder", (i, o) => { Move(Path.Combine(temp, (string)i.Element("src")), AppData((string)i.Element("target")), (string)i.Element("rename") == "1"); return null; } },
         };
 
