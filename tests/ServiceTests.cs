@@ -1,5 +1,8 @@
+extern alias scm;
 using System.Linq;
 using Xunit;
+using ServiceController = scm::System.ServiceProcess.ServiceController;
+using ServiceControllerStatus = scm::System.ServiceProcess.ServiceControllerStatus;
 
 namespace Dorveren.LN.Transfer.Tests
 {
@@ -26,6 +29,48 @@ namespace Dorveren.LN.Transfer.Tests
             Assert.DoesNotContain(log, l => l.StartsWith("[Off] Starting ConnectionAgent"));
             Assert.Contains("[On] Stopping ConnectionAgent for connection ID 'On'", log);
             Assert.Contains("Stopping LNTransferService", log);
+        }
+
+        [Fact]
+        public void ReloadStartsAnAgentForAConnectionEnabledMeanwhile()
+        {
+            TestSupport.WriteConfig("<connection name='Early'>" + PRINTER_ONLY + "</connection><connection name='Late' enabled='false'>" + PRINTER_ONLY + "</connection>");
+            TestSupport.ClearLog();
+            TestService service = new TestService();
+            service.Start();
+            try
+            {
+                TestSupport.WriteConfig("<connection name='Early'>" + PRINTER_ONLY + "</connection><connection name='Late'>" + PRINTER_ONLY + "</connection>");
+                System.Threading.Tasks.Task.Run(() => service.Command(LNTransferService.RELOAD_COMMAND)).Wait();
+            }
+            finally
+            {
+                service.Stop();
+            }
+
+            string[] log = TestSupport.LogLines();
+            Assert.Contains("Reloading settings of LNTransferService", log);
+            Assert.Equal(2, log.Count(l => l == "[Early] Starting ConnectionAgent for connection ID 'Early'"));
+            Assert.Single(log, l => l == "[Late] Starting ConnectionAgent for connection ID 'Late'");
+        }
+
+        [Fact]
+        public void TheServiceControllerStartsAndStopsTheServiceThroughItsHost()
+        {
+            TestSupport.WriteConfig("");
+            using (ServiceController controller = new ServiceController("DorverenLNTransfer"))
+            {
+                Assert.Equal(ServiceControllerStatus.Stopped, controller.Status);
+                Assert.Equal("Dorveren LN Transfer Service", controller.DisplayName);
+
+                controller.Start();
+                Assert.True(TestSupport.WaitUntil(() => { controller.Refresh(); return controller.Status == ServiceControllerStatus.Running; }, 30));
+                controller.ExecuteCommand(LNTransferService.RELOAD_COMMAND);
+                controller.Stop();
+
+                Assert.Equal(ServiceControllerStatus.Stopped, controller.Status);
+                Assert.Throws<System.InvalidOperationException>(() => controller.ExecuteCommand(LNTransferService.RELOAD_COMMAND));
+            }
         }
     }
 }
