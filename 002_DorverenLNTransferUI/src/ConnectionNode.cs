@@ -206,12 +206,12 @@ namespace Dorveren.LN.Transfer.UI
 		}
 
 		void AddActions() {
-			this.ActionsPaneItems.Add(new Action(Resources.SnapInAction_AddPrinter, Resources.SnapInAction_AddPrinter_description, 2, TAG_ADD_PRINTER));
-			this.ActionsPaneItems.Add(new Action(Resources.SnapInAction_AddFileShare, Resources.SnapInAction_AddFileShare_description, 5, TAG_ADD_FILE_SHARE));
-			this.ActionsPaneItems.Add(new Action(Resources.SnapInAction_AddDownloadFolder, Resources.SnapInAction_AddDownloadFolder_description, 6, TAG_ADD_DOWNLOAD_FOLDER));
-			this.ActionsPaneItems.Add(new Action(Resources.SnapInAction_AddUploadFolder, Resources.SnapInAction_AddUploadFolder_description, 7, TAG_ADD_UPLOAD_FOLDER));
-			this.ActionsPaneItems.Add(new Action(Resources.SnapInAction_Save, Resources.SnapInAction_Save_description, 3, "SaveConfig"));
-			this.ActionsPaneItems.Add(new Action(Resources.SnapInAction_Revert, Resources.SnapInAction_Revert_description, 4, "Revert"));
+			this.ActionsPaneItems.Add(new Microsoft.ManagementConsole.Action(Resources.SnapInAction_AddPrinter, Resources.SnapInAction_AddPrinter_description, 2, TAG_ADD_PRINTER));
+			this.ActionsPaneItems.Add(new Microsoft.ManagementConsole.Action(Resources.SnapInAction_AddFileShare, Resources.SnapInAction_AddFileShare_description, 5, TAG_ADD_FILE_SHARE));
+			this.ActionsPaneItems.Add(new Microsoft.ManagementConsole.Action(Resources.SnapInAction_AddDownloadFolder, Resources.SnapInAction_AddDownloadFolder_description, 6, TAG_ADD_DOWNLOAD_FOLDER));
+			this.ActionsPaneItems.Add(new Microsoft.ManagementConsole.Action(Resources.SnapInAction_AddUploadFolder, Resources.SnapInAction_AddUploadFolder_description, 7, TAG_ADD_UPLOAD_FOLDER));
+			this.ActionsPaneItems.Add(new Microsoft.ManagementConsole.Action(Resources.SnapInAction_Save, Resources.SnapInAction_Save_description, 3, "SaveConfig"));
+			this.ActionsPaneItems.Add(new Microsoft.ManagementConsole.Action(Resources.SnapInAction_Revert, Resources.SnapInAction_Revert_description, 4, "Revert"));
 		}
 
 		void ParseConfig() {

@@ -196,7 +196,7 @@ namespace Dorveren.LN.Transfer.UI
         /// <param name="e">The <see cref="System.EventArgs"/> instance containing the event data.</param>
         private void sourceButton_Click(System.Object sender, System.EventArgs e)
         {
-            this.view.BrowseSourceFolder();
+            // Hidden button: remote folders are typed in, not browsed.
         }
 
         /// <summary>
@@ -206,7 +206,7 @@ namespace Dorveren.LN.Transfer.UI
         /// <param name="e">The <see cref="System.EventArgs"/> instance containing the event data.</param>
         private void archiveButton_Click(System.Object sender, System.EventArgs e)
         {
-            this.view.BrowseArchiveFolder();
+            // Hidden button: remote folders are typed in, not browsed.
         }
 
         /// <summary>

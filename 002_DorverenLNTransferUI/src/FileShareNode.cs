@@ -9,6 +9,8 @@ namespace Dorveren.LN.Transfer.UI
     {
         public string FileShareName { get { return PrintDestinationName; } }
 
+        private new XmlElement Config { get { return (XmlElement)base.Config; } }
+
         public override string PrintDestinationStatus
         {
             get

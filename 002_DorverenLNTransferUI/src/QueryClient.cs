@@ -9,7 +9,7 @@ namespace Dorveren.LN.Transfer.UI
     public class QueryClient : ClientBase<IQueryService> 
     {
         public QueryClient()
-            : base(new NetNamedPipeBinding(NetNamedPipeSecurityMode.None), new EndpointAddress("net.pipe://localhost/QueryService"))
+            : base(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://localhost:8733/QueryService"))
         {
         }
 
@@ -264,7 +264,7 @@ namespace Dorveren.LN.Transfer.UI
             Trace.TraceInformation("Trying to get status of remote folder '{0}'", folderPath);
             try
             {
-                FolderStatus result = (storageType == CloudStorageType.Azure) ? base.Channel.CheckRemoteFolder(connData, folderPath) : Channel.CheckS3Folder(connData, folderPath); 
+                FolderStatus result = (storageType == CloudStorageType.LN) ? base.Channel.CheckRemoteFolder(connData, folderPath) : Channel.CheckS3Folder(connData, folderPath); 
                 StringBuilder sb = new StringBuilder("Folder ");
                 if (result.IsUnknown)
                 {

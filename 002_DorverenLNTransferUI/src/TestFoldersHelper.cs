@@ -484,11 +484,11 @@ namespace Dorveren.LN.Transfer.UI
 
             // The storage suffix is appended after every status message. Any other UseS3 value
             // leaves the message as it is.
-            if (status.UseS3 == CloudStorageType.S3)
+            if (status.UseS3 == (int)CloudStorageType.S3)
             {
                 Message += " (Storage S3)";
             }
-            else if (status.UseS3 == CloudStorageType.LN)
+            else if (status.UseS3 == (int)CloudStorageType.LN)
             {
                 Message += " (Storage LN)";
             }

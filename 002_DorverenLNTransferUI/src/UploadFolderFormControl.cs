@@ -87,7 +87,7 @@ namespace Dorveren.LN.Transfer.UI
 
         private void targetButton_Click(object sender, EventArgs e)
         {
-            view.BrowseTargetFolder();
+            // Hidden button: remote folders are typed in, not browsed.
         }
 
         private void testButton_Click(object sender, EventArgs e)
