@@ -54,9 +54,9 @@ namespace Dorveren.LN.Transfer.UI
             TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(8) };
             table.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            this.serviceNameTextBox = AddRow(table, "Service:");
-            this.serviceStatusTextBox = AddRow(table, "Status:");
-            this.logfileTextBox = AddRow(table, "Log file:");
+            this.serviceNameTextBox = AddRow(table, "Service:", "serviceNameTextBox");
+            this.serviceStatusTextBox = AddRow(table, "Status:", "serviceStatusTextBox");
+            this.logfileTextBox = AddRow(table, "Log file:", "logfileTextBox");
 
             FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(8) };
             this.startButton = AddButton(buttons, "Start", this.startButton_Click);
@@ -70,9 +70,9 @@ namespace Dorveren.LN.Transfer.UI
             this.Name = "StatusFormControl";
         }
 
-        private static TextBox AddRow(TableLayoutPanel table, string label)
+        private static TextBox AddRow(TableLayoutPanel table, string label, string name)
         {
-            TextBox textBox = new TextBox { ReadOnly = true, TabStop = false, Dock = DockStyle.Fill };
+            TextBox textBox = new TextBox { Name = name, ReadOnly = true, TabStop = false, Dock = DockStyle.Fill };
             table.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
             table.Controls.Add(textBox);
             return textBox;
