@@ -29,6 +29,9 @@ namespace Dorveren.LN.Transfer.Tests
                 Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Window && f.Visible);
                 if (dialog != null && dialogAnswer != null && dialogAnswer(dialog))
                     dialogAnswer = null;
+                // The snap-in asks to save changes whenever a changed form is left: yes.
+                else if (dialog != null && dialogAnswer == null && dialog.Text == "Save")
+                    Click(dialog, "Yes");
             };
             dialogTimer.Start();
             Pump();

@@ -60,5 +60,151 @@ namespace Dorveren.LN.Transfer.Tests
                 Assert.True(console.WaitUntil(() => start.Enabled && SnapInWindow.Find<TextBox>(status, "serviceStatusTextBox").Text == "Stopped", 30));
             }
         }
+
+        [Fact]
+        public void ConnectionsAreAddedRenamedEnabledDeletedAndSaved()
+        {
+            const string ionapi = "{\"ti\":\"T_PRD\",\"ci\":\"cid\"}";
+            TestSupport.WriteConfig("<connection name='A'>" + LN + "</connection><connection name='Gone'>" + LN + "</connection>" +
+                "<connection name='O'><itemRetriever><lnConnection><authenticationType>OAuth2</authenticationType><ionapiJson>" + ionapi + "</ionapiJson></lnConnection></itemRetriever></connection>");
+            using (SnapInWindow console = new SnapInWindow())
+            {
+                // Opening encrypts the plain ionapi content of the file.
+                XmlNode oauth = SavedConfig().SelectSingleNode("//connection[@name='O']/itemRetriever/lnConnection");
+                Assert.Null(oauth.SelectSingleNode("ionapiJson"));
+                Assert.Equal(ionapi, Adapter4Erp.impl.util.encryption.PasswordEncryption.getDecryptedPasswords(oauth.SelectSingleNode("ionapiJsonX").InnerText));
+
+                bool okWasOffForAnEmptyName = false;
+                console.OnDialog(dialog =>
+                {
+                    okWasOffForAnEmptyName = !SnapInWindow.Controls<Button>(dialog).Single(b => b.Text == "OK").Enabled;
+                    SnapInWindow.Find<TextBox>(dialog, "ConnectionIDTextBox").Text = "New";
+                    return SnapInWindow.Click(dialog, "OK");
+                });
+                console.Select(console.SnapIn.RootNode);
+                console.Action("Add connection");
+                Assert.True(okWasOffForAnEmptyName);
+
+                console.Window.Rename(console.Node("A"), "Renamed");
+                Control form = console.Select(console.Node("New"));
+                SnapInWindow.Find<CheckBox>(form, "enabledCheckBox").Checked = true;
+                console.Select(console.Node("Gone"));
+                console.Action("Delete");
+                Assert.True(console.SnapIn.IsModified);
+                console.Select(console.SnapIn.RootNode);
+                console.Action("Save");
+
+                Assert.Equal(new[] { "Renamed", "O", "New" }, SavedConfig().SelectNodes("//connection").Cast<XmlElement>().Select(c => c.GetAttribute("name")).ToArray());
+                Assert.Equal("", ((XmlElement)SavedConfig().SelectSingleNode("//connection[@name='New']")).GetAttribute("enabled"));
+                Assert.Equal(new[] { "Renamed (enabled)", "O (enabled)", "New (enabled)" }, console.SnapIn.RootNode.Children.Select(c => c.DisplayName).ToArray());
+
+                // Revert reads the file again; closing with changes asks to save them.
+                console.Window.Rename(console.Node("New"), "Unsaved");
+                console.Action("Revert");
+                Assert.Contains("New (enabled)", console.SnapIn.RootNode.Children.Select(c => c.DisplayName));
+                console.Window.Rename(console.Node("New"), "Unsaved");
+                bool asked = false;
+                console.OnDialog(dialog => asked = SnapInWindow.Click(dialog, "Yes"));
+                console.Window.Close();
+                Assert.True(asked);
+                Assert.Contains("Unsaved", SavedConfig().SelectNodes("//connection").Cast<XmlElement>().Select(c => c.GetAttribute("name")));
+            }
+        }
+
+        [Fact]
+        public void SavingAsksToReloadARunningServiceAndRemembersANo()
+        {
+            TestSupport.WriteConfig("<connection name='A' enabled='false'>" + LN + "</connection>");
+            string serviceLog = Path.Combine(TestSupport.BinFolder, "C:/ProgramData/Dorveren/LN Transfer/LNTransferService.log");
+            using (SnapInWindow console = new SnapInWindow())
+            {
+                Control status = console.Select(console.SnapIn.RootNode);
+                SnapInWindow.Controls<Button>(status).Single(b => b.Text == "Start").PerformClick();
+                try
+                {
+                    Assert.True(console.WaitUntil(() => SnapInWindow.Find<TextBox>(status, "serviceStatusTextBox").Text == "Running", 30));
+                    int reloads = File.ReadAllLines(serviceLog).Count(l => l.Contains("Reloading settings of LNTransferService"));
+
+                    console.OnDialog(dialog => SnapInWindow.Click(dialog, "Yes"));
+                    console.Action("Save");
+                    Assert.True(console.WaitUntil(() => File.ReadAllLines(serviceLog).Count(l => l.Contains("Reloading settings of LNTransferService")) > reloads));
+
+                    console.OnDialog(dialog => SnapInWindow.Click(dialog, "No"));
+                    console.Action("Save");
+                    Assert.Equal("true", SavedConfig().DocumentElement.GetAttribute("needRestart"));
+                }
+                finally
+                {
+                    SnapInWindow.Controls<Button>(status).Single(b => b.Text == "Stop").PerformClick();
+                }
+            }
+        }
+
+        [Fact]
+        public void ConfigureLoggingWritesTheLog4netConfig()
+        {
+            string config = Path.Combine(TestSupport.BinFolder, "config", "log4net.config");
+            string original = File.ReadAllText(config);
+            try
+            {
+                using (SnapInWindow console = new SnapInWindow())
+                {
+                    Control status = console.Select(console.SnapIn.RootNode);
+                    console.OnDialog(dialog =>
+                    {
+                        SnapInWindow.Find<ComboBox>(dialog, "levelComboBox").SelectedItem = "DEBUG";
+                        SnapInWindow.Find<TextBox>(dialog, "maxSizeTextBox").Text = "5";
+                        SnapInWindow.Find<RadioButton>(dialog, "mbRadioButton").Checked = true;
+                        SnapInWindow.Find<NumericUpDown>(dialog, "backupNumberUpDown").Value = 3;
+                        SnapInWindow.Find<TextBox>(dialog, "fileLocationTextBox").Text = "/tmp/lnt-test.log";
+                        return SnapInWindow.Click(dialog, "OK");
+                    });
+                    SnapInWindow.Controls<Button>(status).Single(b => b.Text == "Configure logging...").PerformClick();
+
+                    XmlDocument log4net = new XmlDocument();
+                    log4net.Load(config);
+                    Assert.Equal("DEBUG", ((XmlElement)log4net.SelectSingleNode("//root/level")).GetAttribute("value"));
+                    Assert.Equal("5MB", ((XmlElement)log4net.SelectSingleNode("//appender[@name='RollingFile']/maximumFileSize")).GetAttribute("value"));
+                    Assert.Equal("3", ((XmlElement)log4net.SelectSingleNode("//appender[@name='RollingFile']/maxSizeRollBackups")).GetAttribute("value"));
+                    Assert.Equal("/tmp/lnt-test.log", ((XmlElement)log4net.SelectSingleNode("//appender[@name='RollingFile']/file")).GetAttribute("value"));
+                    Assert.Equal("/tmp/lnt-test.log", SnapInWindow.Find<TextBox>(status, "logfileTextBox").Text);
+                }
+            }
+            finally
+            {
+                File.WriteAllText(config, original);
+            }
+        }
+
+        [Fact]
+        public void TheConnectionFormLoadsTheNodeAndSavesItBack()
+        {
+            TestSupport.WriteConfig("<connection name='A' pollingInterval='120' pollingIntervalS3='9'>" + LN + "</connection>");
+            using (SnapInWindow console = new SnapInWindow())
+            {
+                Control form = console.Select(console.Node("A"));
+                Assert.Equal("http://localhost:9/", SnapInWindow.Find<TextBox>(form, "baseURLTextBox").Text);
+                Assert.Equal("lnuser", SnapInWindow.Find<TextBox>(form, "usernameTextBox").Text);
+                Assert.Equal(120, SnapInWindow.Find<NumericUpDown>(form, "pollingIntervalUpDown").Value);
+
+                SnapInWindow.Find<TextBox>(form, "baseURLTextBox").Text = "http://lnhost:8312/";
+                SnapInWindow.Find<TextBox>(form, "environmentTextBox").Text = "prod";
+                SnapInWindow.Find<TextBox>(form, "usernameTextBox").Text = "other";
+                SnapInWindow.Find<TextBox>(form, "passwordTextBox").Text = "pw2";
+                SnapInWindow.Find<NumericUpDown>(form, "pollingIntervalUpDown").Value = 400;
+                SnapInWindow.Find<CheckBox>(form, "keepOpenCheckBox").Checked = false;
+                SnapInWindow.Find<CheckBox>(form, "allPrintersCheckBox").Checked = true;
+                SnapInWindow.Controls<Button>(form).Single(b => b.Text == "Save").PerformClick();
+
+                XmlElement saved = (XmlElement)SavedConfig().SelectSingleNode("//connection[@name='A']");
+                Assert.Equal("http://lnhost:8312/", saved.SelectSingleNode(".//baseURL").InnerText);
+                Assert.Equal("prod", saved.SelectSingleNode(".//environment").InnerText);
+                Assert.Equal("other", saved.SelectSingleNode(".//username").InnerText);
+                Assert.Equal("pw2", Adapter4Erp.impl.util.encryption.PasswordEncryption.getDecryptedPasswords(saved.SelectSingleNode(".//password").InnerText));
+                Assert.Equal("true", saved.GetAttribute("allPrinters"));
+                Assert.Equal("400", saved.GetAttribute("pollingInterval"));
+                Assert.Equal("", saved.GetAttribute("keepOpen"));
+            }
+        }
     }
 }

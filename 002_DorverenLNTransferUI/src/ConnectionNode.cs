@@ -193,7 +193,7 @@ namespace Dorveren.LN.Transfer.UI
 			ParseConfig();
 
 			// Enable/disable http://msdn.microsoft.com/en-us/library/microsoft.managementconsole.standardverbs.aspx
-			this.EnabledStandardVerbs = StandardVerbs.Refresh | StandardVerbs.Properties;
+			this.EnabledStandardVerbs = StandardVerbs.Refresh | StandardVerbs.Properties | StandardVerbs.Delete | StandardVerbs.Rename;
 			// Add view
 			FormViewDescription viewDescription = new FormViewDescription();
 			viewDescription.DisplayName = "LN Connection Settings";

@@ -45,8 +45,7 @@ namespace Microsoft.ManagementConsole
                 // The node names itself; the label follows on the next rebuild.
                 e.CancelEdit = true;
                 if (e.Label != null)
-                    ((ScopeNode)e.Node.Tag).DoRename(e.Label);
-                RequestRebuild();
+                    Rename((ScopeNode)e.Node.Tag, e.Label);
             };
             FormClosing += (s, e) => Shutdown();
 
@@ -82,6 +81,15 @@ namespace Microsoft.ManagementConsole
             TreeNode treeNode = Find(tree.Nodes, node);
             if (treeNode != null)
                 treeNode.Expand();
+        }
+
+        /// <summary>
+        /// Renames the node as an edit of its label in the tree does.
+        /// </summary>
+        public void Rename(ScopeNode node, string newText)
+        {
+            node.DoRename(newText);
+            RequestRebuild();
         }
 
         private void RequestRebuild()
