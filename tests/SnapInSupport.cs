@@ -13,7 +13,7 @@ namespace Dorveren.LN.Transfer.Tests
     /// </summary>
     class SnapInWindow : IDisposable
     {
-        private Func<Form, bool> dialogAnswer;
+        private readonly System.Collections.Generic.Queue<Func<Form, bool>> dialogAnswers = new System.Collections.Generic.Queue<Func<Form, bool>>();
         private readonly Timer dialogTimer = new Timer { Interval = 100 };
 
         public LNTransferSnapIn SnapIn { get; private set; }
@@ -27,10 +27,11 @@ namespace Dorveren.LN.Transfer.Tests
             dialogTimer.Tick += (s, e) =>
             {
                 Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Window && f.Visible);
-                if (dialog != null && dialogAnswer != null && dialogAnswer(dialog))
-                    dialogAnswer = null;
-                // The snap-in asks to save changes whenever a changed form is left: yes.
-                else if (dialog != null && dialogAnswer == null && dialog.Text == "Save")
+                if (dialog != null && dialogAnswers.Count > 0 && dialogAnswers.Peek()(dialog))
+                    dialogAnswers.Dequeue();
+                // The snap-in asks to save changes whenever a changed form is left, and then to
+                // reload a running service: yes.
+                else if (dialog != null && dialogAnswers.Count == 0 && (dialog.Text == "Save" || dialog.Text == "Reload"))
                     Click(dialog, "Yes");
             };
             dialogTimer.Start();
@@ -38,14 +39,15 @@ namespace Dorveren.LN.Transfer.Tests
         }
 
         /// <summary>
-        /// The next dialog that opens gets this answer; it returns true when it has answered.
+        /// The dialogs that open get these answers in turn; each returns true when it has
+        /// answered.
         /// </summary>
         public void OnDialog(Func<Form, bool> answer)
         {
-            dialogAnswer = answer;
+            dialogAnswers.Enqueue(answer);
         }
 
-        public bool DialogAnswered { get { return dialogAnswer == null; } }
+        public bool DialogAnswered { get { return dialogAnswers.Count == 0; } }
 
         public static bool Click(Form dialog, string button)
         {
@@ -54,6 +56,14 @@ namespace Dorveren.LN.Transfer.Tests
                 return false;
             found.PerformClick();
             return true;
+        }
+
+        /// <summary>
+        /// A mouse click on the control, which for a check box also toggles it.
+        /// </summary>
+        public static void ClickControl(Control control)
+        {
+            typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
         }
 
         public static T Find<T>(Control root, string name) where T : Control

@@ -28,7 +28,7 @@ namespace Dorveren.LN.Transfer.UI
         private void InitializeComponent()
         {
             this.nameLabel = new Label { Text = "Name:", Location = new Point(12, 15), Size = new Size(60, 20) };
-            this.nameTextBox = new TextBox { Location = new Point(80, 12), Size = new Size(300, 23) };
+            this.nameTextBox = new TextBox { Name = "nameTextBox", Location = new Point(80, 12), Size = new Size(300, 23) };
             this.nameTextBox.TextChanged += new EventHandler(this.nameTextBox_TextChanged);
             this.okButton = new Button { Text = "OK", DialogResult = DialogResult.OK, Enabled = false, Location = new Point(184, 48), Size = new Size(95, 28) };
             this.cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(285, 48), Size = new Size(95, 28) };

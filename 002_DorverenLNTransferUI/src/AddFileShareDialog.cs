@@ -37,9 +37,9 @@ namespace Dorveren.LN.Transfer.UI
         {
             this.introLabel = new Label { Text = "Enter the path of the file share (\\\\server\\share, or a local folder).", Location = new Point(12, 12), Size = new Size(440, 20) };
             this.uncPathLabel = new Label { Text = "Path:", Location = new Point(12, 45), Size = new Size(60, 20) };
-            this.uncPathText = new TextBox { Location = new Point(80, 42), Size = new Size(372, 23) };
+            this.uncPathText = new TextBox { Name = "uncPathText", Location = new Point(80, 42), Size = new Size(372, 23) };
             this.uncPathText.TextChanged += new EventHandler(this.uncPathText_TextChanged);
-            this.overwriteExistingCheckBox = new CheckBox { Text = "Overwrite existing files", Location = new Point(80, 72), Size = new Size(372, 23) };
+            this.overwriteExistingCheckBox = new CheckBox { Name = "overwriteExistingCheckBox", Text = "Overwrite existing files", Location = new Point(80, 72), Size = new Size(372, 23) };
             this.okButton = new Button { Text = "OK", DialogResult = DialogResult.OK, Enabled = false, Location = new Point(256, 108), Size = new Size(95, 28) };
             this.cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(357, 108), Size = new Size(95, 28) };
             this.AcceptButton = this.okButton;

@@ -71,11 +71,11 @@ namespace Dorveren.LN.Transfer.UI
             this.worker.DoWork += new DoWorkEventHandler(this.worker_DoWork);
             this.worker.ProgressChanged += new ProgressChangedEventHandler(this.worker_ProgressChanged);
             this.worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.worker_RunWorkerCompleted);
-            this.sourceResultLabel = AddRow("Source folder:", 12);
-            this.targetResultLabel = AddRow("Target folder:", 40);
-            this.archiveResultLabel = AddRow("Archive folder:", 68);
+            this.sourceResultLabel = AddRow("Source folder:", 12, "sourceResultLabel");
+            this.targetResultLabel = AddRow("Target folder:", 40, "targetResultLabel");
+            this.archiveResultLabel = AddRow("Archive folder:", 68, "archiveResultLabel");
             this.progressBar = new ProgressBar { Location = new Point(12, 100), Size = new Size(440, 18) };
-            this.closeButton = new Button { Text = "Close", DialogResult = DialogResult.OK, Enabled = false, Location = new Point(357, 128), Size = new Size(95, 28) };
+            this.closeButton = new Button { Name = "closeButton", Text = "Close", DialogResult = DialogResult.OK, Enabled = false, Location = new Point(357, 128), Size = new Size(95, 28) };
             this.AcceptButton = this.closeButton;
             this.ClientSize = new Size(464, 168);
             this.Controls.AddRange(new Control[] { this.progressBar, this.closeButton });
@@ -87,9 +87,9 @@ namespace Dorveren.LN.Transfer.UI
             this.Name = "TestFoldersDialog";
         }
 
-        private Label AddRow(string text, int y)
+        private Label AddRow(string text, int y, string name)
         {
-            Label result = new Label { Text = Properties.Resources.TestFolderStatus_analyzing, Location = new Point(130, y), Size = new Size(322, 20) };
+            Label result = new Label { Text = Properties.Resources.TestFolderStatus_analyzing, Location = new Point(130, y), Size = new Size(322, 20), Name = name };
             this.Controls.Add(new Label { Text = text, Location = new Point(12, y), Size = new Size(110, 20) });
             this.Controls.Add(result);
             return result;

@@ -1,0 +1,192 @@
+extern alias scm;
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Xml;
+using Microsoft.ManagementConsole;
+using Xunit;
+using ServiceController = scm::System.ServiceProcess.ServiceController;
+using ServiceControllerStatus = scm::System.ServiceProcess.ServiceControllerStatus;
+
+namespace Dorveren.LN.Transfer.Tests
+{
+    /// <summary>
+    /// The snap-in's forms and dialogs asking the service (started through the service control
+    /// stand-in) and, through it, the LN server stand-in.
+    /// </summary>
+    public class SnapInQueryTests
+    {
+        /// <summary>
+        /// The text of a message box; Mono keeps it in a field of the box.
+        /// </summary>
+        private static string MessageText(Form box)
+        {
+            return string.Join("|", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                .Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(box)).Where(t => t != null));
+        }
+
+        private static void WithServiceAndLN(string content, System.Action<SnapInWindow, LNServerStandIn> test)
+        {
+            using (LNServerStandIn ln = new LNServerStandIn())
+            using (ServiceController controller = new ServiceController("DorverenLNTransfer"))
+            {
+                TestSupport.WriteConfig(ln.Connection("A", "pollingInterval='5'", content));
+                controller.Start();
+                try
+                {
+                    Assert.True(TestSupport.WaitUntil(() => { controller.Refresh(); return controller.Status == ServiceControllerStatus.Running; }, 30));
+                    using (SnapInWindow console = new SnapInWindow())
+                    {
+                        test(console, ln);
+                    }
+                }
+                finally
+                {
+                    controller.Stop();
+                }
+            }
+        }
+
+        private static string Answer(SnapInWindow console, System.Action act, string button = "OK")
+        {
+            string text = null;
+            console.OnDialog(box => { text = MessageText(box); return SnapInWindow.Click(box, button); });
+            act();
+            Assert.True(console.WaitUntil(() => console.DialogAnswered, 30));
+            return text;
+        }
+
+        [Fact]
+        public void TheConnectionFormTestsTheConnectionThroughTheService()
+        {
+            WithServiceAndLN("", (console, ln) =>
+            {
+                Control form = console.Select(console.Node("A"));
+                Button test = SnapInWindow.Find<Button>(form, "testButton");
+                Assert.Contains("The connection succeeded.", Answer(console, test.PerformClick));
+                SnapInWindow.Find<TextBox>(form, "passwordTextBox").Text = "wrong";
+                Assert.Contains("The connection failed: Unauthorized", Answer(console, test.PerformClick));
+                Assert.Contains("", Answer(console, SnapInWindow.Find<Button>(form, "uploadPrintersButton").PerformClick));
+            });
+        }
+
+        [Fact]
+        public void APrinterOfLNIsAddedAndShowsItsQueueStatus()
+        {
+            WithServiceAndLN("", (console, ln) =>
+            {
+                string queue = TestSupport.NewFolder();
+                string missing = "\\\\printsrv\\gone";
+                File.WriteAllText(Path.Combine(ln.Data, "printers.txt"), missing + "\n");
+                ScopeNode a = console.Node("A");
+                console.Select(a);
+                bool listed = false;
+                console.OnDialog(dialog =>
+                {
+                    ComboBox paths = SnapInWindow.Find<ComboBox>(dialog, "uncPathComboBox");
+                    if (!paths.Items.Contains(missing))
+                        return false;
+                    listed = true;
+                    paths.Text = "\\" + queue.Replace('/', '\\');
+                    return SnapInWindow.Click(dialog, "OK");
+                });
+                console.Action("Add printer");
+                Assert.True(console.WaitUntil(() => console.DialogAnswered && listed));
+
+                ScopeNode printer = a.Children.Single(c => c.DisplayName.StartsWith("\\\\tmp"));
+                Control form = console.Select(printer);
+                Assert.Equal("Ready", SnapInWindow.Find<TextBox>(form, "statusTextBox").Text);
+                SnapInWindow.Find<CheckBox>(form, "enabledCheckBox").Checked = false;
+                Assert.EndsWith("(disabled)", printer.DisplayName);
+                console.Action("Delete");
+                Assert.DoesNotContain(printer, a.Children);
+            });
+        }
+
+        [Fact]
+        public void AFileShareIsAddedTestedAndRunsItsCommandOnAChosenFile()
+        {
+            WithServiceAndLN("", (console, ln) =>
+            {
+                string share = TestSupport.NewFolder();
+                ScopeNode a = console.Node("A");
+                console.Select(a);
+                console.OnDialog(dialog =>
+                {
+                    SnapInWindow.Find<TextBox>(dialog, "uncPathText").Text = share;
+                    SnapInWindow.Find<CheckBox>(dialog, "overwriteExistingCheckBox").Checked = true;
+                    return SnapInWindow.Click(dialog, "OK");
+                });
+                console.Action("Add file share");
+                Control form = console.Select(a.Children.Single(c => c.DisplayName.StartsWith(share)));
+
+                Assert.Contains("The folder is available.", Answer(console, SnapInWindow.Find<Button>(form, "testButton").PerformClick));
+                string file = Path.Combine(share, "a.txt");
+                File.WriteAllText(file, "a");
+                SnapInWindow.Find<TextBox>(form, "commandTextBox").Text = "/bin/sh";
+                SnapInWindow.Find<TextBox>(form, "argumentsTextBox").Text = "-c \"exit 4\"";
+                console.OnDialog(dialog =>
+                {
+                    ComboBox name = SnapInWindow.Controls<ComboBox>(dialog).FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    if (name != null && SnapInWindow.Controls<Button>(dialog).Any(b => b.Text.Replace("&", "") == "Open"))
+                    {
+                        name.Text = file;
+                        return SnapInWindow.Click(dialog, "Open");
+                    }
+                    return false;
+                });
+                console.OnDialog(confirm => SnapInWindow.Click(confirm, "OK"));
+                Assert.Contains("The command ended with exit code 4.", Answer(console, SnapInWindow.Find<Button>(form, "executeButton").PerformClick));
+            });
+        }
+
+        [Fact]
+        public void ADownloadFolderAddedAndTestedInTheSnapInIsRunByTheService()
+        {
+            WithServiceAndLN("", (console, ln) =>
+            {
+                string target = TestSupport.NewFolder();
+                File.WriteAllText(ln.AppData("in/a.pdf"), "a");
+                ScopeNode a = console.Node("A");
+                console.Select(a);
+                bool emptyRefused = false;
+                console.OnDialog(dialog =>
+                {
+                    emptyRefused = !SnapInWindow.Controls<Button>(dialog).Single(b => b.Text == "OK").Enabled;
+                    SnapInWindow.Find<TextBox>(dialog, "nameTextBox").Text = "Invoices";
+                    return SnapInWindow.Click(dialog, "OK");
+                });
+                console.Action("Add download folder");
+                Assert.True(emptyRefused);
+                Control form = console.Select(a.Children.Single(c => c.DisplayName.StartsWith("Invoices")));
+                SnapInWindow.Find<TextBox>(form, "sourceTextBox").Text = "in";
+                SnapInWindow.Find<TextBox>(form, "targetTextBox").Text = target;
+                SnapInWindow.Find<CheckBox>(form, "archiveCheckBox").Checked = true;
+                SnapInWindow.Find<TextBox>(form, "archiveTextBox").Text = "done";
+
+                string source = null, targetResult = null, archive = null;
+                console.OnDialog(dialog =>
+                {
+                    if (!SnapInWindow.Find<Button>(dialog, "closeButton").Enabled)
+                        return false;
+                    source = SnapInWindow.Find<Label>(dialog, "sourceResultLabel").Text;
+                    targetResult = SnapInWindow.Find<Label>(dialog, "targetResultLabel").Text;
+                    archive = SnapInWindow.Find<Label>(dialog, "archiveResultLabel").Text;
+                    return SnapInWindow.Click(dialog, "Close");
+                });
+                SnapInWindow.Find<Button>(form, "testButton").PerformClick();
+                Assert.True(console.WaitUntil(() => console.DialogAnswered, 30));
+                Assert.Equal("OK (Storage LN)", source);
+                Assert.Equal("OK", targetResult);
+                Assert.Equal("Does not exist (Storage LN)", archive);
+
+                SnapInWindow.ClickControl(SnapInWindow.Find<CheckBox>(form, "enabledCheckBox"));
+                console.OnDialog(reload => SnapInWindow.Click(reload, "Yes"));
+                SnapInWindow.Find<Button>(form, "saveButton").PerformClick();
+                Assert.True(TestSupport.WaitUntil(() => File.Exists(Path.Combine(target, "a.pdf")) && File.Exists(ln.AppData("done/a.pdf")), 40));
+            });
+        }
+    }
+}
