@@ -23,7 +23,7 @@ namespace Dorveren.LN.Transfer.Tests
         /// </summary>
         private static string MessageText(Form box)
         {
-            return string.Join("|", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+            return box.Text + "|" + string.Join("|", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
                 .Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(box)).Where(t => t != null));
         }
 
@@ -68,7 +68,8 @@ namespace Dorveren.LN.Transfer.Tests
                 Assert.Contains("The connection succeeded.", Answer(console, test.PerformClick));
                 SnapInWindow.Find<TextBox>(form, "passwordTextBox").Text = "wrong";
                 Assert.Contains("The connection failed: Unauthorized", Answer(console, test.PerformClick));
-                Assert.Contains("", Answer(console, SnapInWindow.Find<Button>(form, "uploadPrintersButton").PerformClick));
+                // The service answers with the message unchanged: Mono cannot reach Active Directory.
+                Assert.StartsWith("Upload printers|", Answer(console, SnapInWindow.Find<Button>(form, "uploadPrintersButton").PerformClick));
             });
         }
 
