@@ -189,5 +189,51 @@ namespace Dorveren.LN.Transfer.Tests
                 Assert.True(TestSupport.WaitUntil(() => File.Exists(Path.Combine(target, "a.pdf")) && File.Exists(ln.AppData("done/a.pdf")), 40));
             });
         }
+
+        [Fact]
+        public void AnUploadFolderIsTestedForIllegalPathsAndThenRunByTheService()
+        {
+            WithServiceAndLN("", (console, ln) =>
+            {
+                string source = TestSupport.NewFolder();
+                File.WriteAllText(Path.Combine(source, "o.xml"), "o");
+                ScopeNode a = console.Node("A");
+                console.Select(a);
+                console.OnDialog(dialog =>
+                {
+                    SnapInWindow.Find<TextBox>(dialog, "nameTextBox").Text = "Orders";
+                    return SnapInWindow.Click(dialog, "OK");
+                });
+                console.Action("Add upload folder");
+                Control form = console.Select(a.Children.Single(c => c.DisplayName.StartsWith("Orders")));
+                SnapInWindow.ClickControl(SnapInWindow.Find<CheckBox>(form, "archiveCheckBox"));
+                SnapInWindow.Find<TextBox>(form, "sourceTextBox").Text = source;
+                SnapInWindow.Find<TextBox>(form, "targetTextBox").Text = "../orders";
+
+                string target = null;
+                System.Action test = () =>
+                {
+                    console.OnDialog(dialog =>
+                    {
+                        if (!SnapInWindow.Find<Button>(dialog, "closeButton").Enabled)
+                            return false;
+                        target = SnapInWindow.Find<Label>(dialog, "targetResultLabel").Text;
+                        return SnapInWindow.Click(dialog, "Close");
+                    });
+                    SnapInWindow.Find<Button>(form, "testButton").PerformClick();
+                    Assert.True(console.WaitUntil(() => console.DialogAnswered, 30));
+                };
+                test();
+                Assert.Equal("Illegal path", target);
+                SnapInWindow.Find<TextBox>(form, "targetTextBox").Text = "orders";
+                test();
+                Assert.Equal("Does not exist (Storage LN)", target);
+
+                SnapInWindow.ClickControl(SnapInWindow.Find<CheckBox>(form, "enabledCheckBox"));
+                console.OnDialog(reload => SnapInWindow.Click(reload, "Yes"));
+                SnapInWindow.Find<Button>(form, "saveButton").PerformClick();
+                Assert.True(TestSupport.WaitUntil(() => File.Exists(ln.AppData("orders/o.xml")) && !File.Exists(Path.Combine(source, "o.xml")), 40));
+            });
+        }
     }
 }

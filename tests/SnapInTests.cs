@@ -206,5 +206,20 @@ namespace Dorveren.LN.Transfer.Tests
                 Assert.Equal("", saved.GetAttribute("keepOpen"));
             }
         }
+
+        [Fact]
+        public void TestingAConnectionWhileTheServiceIsStoppedSaysSo()
+        {
+            TestSupport.WriteConfig("<connection name='A'>" + LN + "</connection>");
+            using (SnapInWindow console = new SnapInWindow())
+            {
+                Control form = console.Select(console.Node("A"));
+                string caption = null;
+                console.OnDialog(box => { caption = box.Text; return SnapInWindow.Click(box, "OK"); });
+                SnapInWindow.Find<Button>(form, "testButton").PerformClick();
+
+                Assert.Equal("Service not running", caption);
+            }
+        }
     }
 }
