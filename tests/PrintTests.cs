@@ -39,22 +39,6 @@ namespace Dorveren.LN.Transfer.Tests
             return folder;
         }
 
-        private static void RunService(string config, Func<bool> until, int seconds = 30)
-        {
-            TestSupport.WriteConfig(config);
-            TestSupport.ClearLog();
-            TestService service = new TestService();
-            service.Start();
-            try
-            {
-                Assert.True(TestSupport.WaitUntil(until, seconds));
-            }
-            finally
-            {
-                service.Stop();
-            }
-        }
-
         [Theory]
         [InlineData("")]
         [InlineData("--no-download")]
@@ -67,7 +51,7 @@ namespace Dorveren.LN.Transfer.Tests
                 string newer = AddItem(ln, Path.GetFileName(queue), "a.txt", "newer", DateTime.UtcNow.AddHours(-1));
                 string older = AddItem(ln, Path.GetFileName(queue), "b.txt", "older", DateTime.UtcNow.AddHours(-2));
 
-                RunService(ln.Connection("Print", "pollingInterval='5'", "<printer path='" + printer + "' />"),
+                TestSupport.RunService(ln.Connection("Print", "pollingInterval='5'", "<printer path='" + printer + "' />"),
                     () => Status(newer) == "done" && Status(older) == "done");
 
                 string[] jobs = Directory.GetFiles(queue).OrderBy(f => f, StringComparer.Ordinal).ToArray();
@@ -87,7 +71,7 @@ namespace Dorveren.LN.Transfer.Tests
                 File.WriteAllText(Path.Combine(queue, "offline"), "");
                 string item = AddItem(ln, Path.GetFileName(queue), "a.txt", "a", DateTime.UtcNow);
 
-                RunService(ln.Connection("Offline", "pollingInterval='5'", "<printer path='" + printer + "' />"), () =>
+                TestSupport.RunService(ln.Connection("Offline", "pollingInterval='5'", "<printer path='" + printer + "' />"), () =>
                 {
                     if (File.Exists(Path.Combine(queue, "offline")) && TestSupport.LogLines().Any(l => l.StartsWith("[Offline] Retrieve print items")))
                         Assert.True(false, "Print items were asked for an offline printer");
@@ -127,7 +111,7 @@ namespace Dorveren.LN.Transfer.Tests
                 string bad = AddItem(ln, Path.GetFileName(share), "bad.txt", "bad", DateTime.UtcNow.AddMinutes(-1));
                 string commandLog = share + ".log";
 
-                RunService(ln.Connection("Share", "pollingInterval='5'", "<fileShare path='" + share + "' command='/bin/sh " + script + " $file' deleteFileAfterCommand='true' />"),
+                TestSupport.RunService(ln.Connection("Share", "pollingInterval='5'", "<fileShare path='" + share + "' command='/bin/sh " + script + " $file' deleteFileAfterCommand='true' />"),
                     () => Status(good) == "done" && Status(bad) == "done" && File.Exists(commandLog) && File.ReadAllLines(commandLog).Length >= 2
                         && !File.Exists(Path.Combine(share, "bad.txt")) && !File.Exists(Path.Combine(share, "good(1).txt")), 40);
 
@@ -146,7 +130,7 @@ namespace Dorveren.LN.Transfer.Tests
                 Directory.CreateDirectory(Path.Combine(share, "a.txt"));
                 string item = AddItem(ln, Path.GetFileName(share), "a.txt", "a", DateTime.UtcNow);
 
-                RunService(ln.Connection("Fail", "pollingInterval='5'", "<fileShare path='" + share + "' overwriteExisting='true' />"),
+                TestSupport.RunService(ln.Connection("Fail", "pollingInterval='5'", "<fileShare path='" + share + "' overwriteExisting='true' />"),
                     () => Status(item) != "new" && Status(item) != "in.progress");
 
                 Assert.StartsWith("failed: Cannot publish to file share " + share, Status(item));
@@ -179,7 +163,7 @@ namespace Dorveren.LN.Transfer.Tests
                 string item = AddItem(ln, Path.GetFileName(folder), "a.txt", "a", DateTime.UtcNow);
                 string waiting = AddItem(ln, Path.GetFileName(folder) + "-missing", "b.txt", "b", DateTime.UtcNow);
 
-                RunService(ln.Connection("All", "pollingInterval='5' allPrinters='true'", ""), () => Status(item) == "done");
+                TestSupport.RunService(ln.Connection("All", "pollingInterval='5' allPrinters='true'", ""), () => Status(item) == "done");
 
                 Assert.Equal("a", File.ReadAllText(Path.Combine(folder, "a.txt")));
                 Assert.Equal("new", Status(waiting));

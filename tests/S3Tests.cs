@@ -71,22 +71,6 @@ namespace Dorveren.LN.Transfer.Tests
             return words[Array.IndexOf(words, "--" + kind + "-bucket") + 1];
         }
 
-        private static void RunService(string config, Func<bool> until, string rootAttributes = "")
-        {
-            TestSupport.WriteConfig(config, rootAttributes);
-            TestSupport.ClearLog();
-            TestService service = new TestService();
-            service.Start();
-            try
-            {
-                Assert.True(TestSupport.WaitUntil(until, 40));
-            }
-            finally
-            {
-                service.Stop();
-            }
-        }
-
         [Fact]
         public void LNFoldersGoThroughTheTempBucket()
         {
@@ -99,10 +83,10 @@ namespace Dorveren.LN.Transfer.Tests
                 new Random(1).NextBytes(big);
                 File.WriteAllBytes(Path.Combine(source, "big.bin"), big);
 
-                RunService(ln.Connection("Cloud", "pollingInterval='5'",
+                TestSupport.RunService(ln.Connection("Cloud", "pollingInterval='5'",
                     "<downloadFolder name='D' archive='true'><source>in</source><target>" + target + "</target><archive>done</archive></downloadFolder>" +
                     "<uploadFolder name='U'><source>" + source + "</source><target>out</target></uploadFolder>"),
-                    () => File.Exists(ln.AppData("out/big.bin")) && File.Exists(Path.Combine(target, "a.pdf")) && !File.Exists(ln.AppData("in/a.pdf")));
+                    () => File.Exists(ln.AppData("out/big.bin")) && File.Exists(Path.Combine(target, "a.pdf")) && !File.Exists(ln.AppData("in/a.pdf")), 40);
 
                 Assert.Equal(big, File.ReadAllBytes(ln.AppData("out/big.bin")));
                 Assert.Contains(TestSupport.LogLines(), l => l.Contains("Starting upload of part 2 for file"));
@@ -120,8 +104,8 @@ namespace Dorveren.LN.Transfer.Tests
                 string target = TestSupport.NewFolder();
                 File.WriteAllText(ln.AppData("in/a.pdf"), "a");
 
-                RunService(ln.Connection("Never", "pollingInterval='5'", "<downloadFolder name='D'><source>in</source><target>" + target + "</target></downloadFolder>"),
-                    () => File.Exists(Path.Combine(target, "a.pdf")) && !File.Exists(ln.AppData("in/a.pdf")), "neverS3='true'");
+                TestSupport.RunService(ln.Connection("Never", "pollingInterval='5'", "<downloadFolder name='D'><source>in</source><target>" + target + "</target></downloadFolder>"),
+                    () => File.Exists(Path.Combine(target, "a.pdf")) && !File.Exists(ln.AppData("in/a.pdf")), 40, "neverS3='true'");
 
                 Assert.Contains(ln.Lines, l => l.Contains("function=copyAppDataFileToDownload -> 200"));
                 Assert.DoesNotContain(ln.Lines, l => l.Contains("function=copyAppDataFileToS3"));
@@ -139,10 +123,10 @@ namespace Dorveren.LN.Transfer.Tests
                 s3.Client.PutObject(new PutObjectRequest { BucketName = appData, Key = "tenant/appdata/s3in/x.txt", ContentBody = "x" });
                 File.WriteAllText(Path.Combine(source, "y.txt"), "y");
 
-                RunService(ln.Connection("Storage", "pollingInterval='5'",
+                TestSupport.RunService(ln.Connection("Storage", "pollingInterval='5'",
                     "<downloadFolder name='D' storage='S3' archive='true'><source>s3in</source><target>" + target + "</target><archive>s3done</archive></downloadFolder>" +
                     "<uploadFolder name='U' storage='S3'><source>" + source + "</source><target>s3out</target></uploadFolder>"),
-                    () => File.Exists(Path.Combine(target, "x.txt")) && !File.Exists(Path.Combine(source, "y.txt")) && !s3.Keys(appData).Contains("tenant/appdata/s3in/x.txt"));
+                    () => File.Exists(Path.Combine(target, "x.txt")) && !File.Exists(Path.Combine(source, "y.txt")) && !s3.Keys(appData).Contains("tenant/appdata/s3in/x.txt"), 40);
 
                 Assert.Equal("x", s3.Read(appData, "tenant/appdata/s3done/x.txt"));
                 Assert.Equal("y", s3.Read(appData, "tenant/appdata/s3out/y.txt"));
@@ -183,8 +167,8 @@ namespace Dorveren.LN.Transfer.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(item));
                 File.WriteAllText(item, "a");
 
-                RunService(ln.Connection("Poll", "pollingInterval='3600' pollingIntervalS3='2'", "<printer path='" + printer + "' />"),
-                    () => File.Exists(item + ".status") && File.ReadAllText(item + ".status") == "done");
+                TestSupport.RunService(ln.Connection("Poll", "pollingInterval='3600' pollingIntervalS3='2'", "<printer path='" + printer + "' />"),
+                    () => File.Exists(item + ".status") && File.ReadAllText(item + ".status") == "done", 40);
 
                 Assert.Equal("a", File.ReadAllText(Directory.GetFiles(queue).Single()));
                 Assert.Equal(mode == "--poll-s3-for-printer", ln.Lines.Any(l => l.Contains("function=getPrintItemsInfo")));

@@ -123,16 +123,12 @@ namespace Dorveren.LN.Transfer.Tests
             }
         }
 
+        /// <summary>
+        /// TestSupport.WaitUntil, with the window's messages handled meanwhile.
+        /// </summary>
         public bool WaitUntil(Func<bool> condition, int seconds = 20)
         {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.Now > end)
-                    return false;
-                Pump(100);
-            }
-            return true;
+            return TestSupport.WaitUntil(() => { Pump(100); return condition(); }, seconds);
         }
 
         public void Dispose()

@@ -75,6 +75,25 @@ namespace Dorveren.LN.Transfer.Tests
         }
 
         /// <summary>
+        /// Starts the service on the config, waits until the condition holds, and stops it.
+        /// </summary>
+        public static void RunService(string config, Func<bool> until, int seconds = 30, string rootAttributes = "")
+        {
+            WriteConfig(config, rootAttributes);
+            ClearLog();
+            TestService service = new TestService();
+            service.Start();
+            try
+            {
+                Xunit.Assert.True(WaitUntil(until, seconds));
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+
+        /// <summary>
         /// Writes the LNTransferConfig.xml that the service loads on start.
         /// </summary>
         public static void WriteConfig(string connections, string rootAttributes = "")

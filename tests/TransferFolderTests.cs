@@ -24,20 +24,10 @@ namespace Dorveren.LN.Transfer.Tests
                 File.WriteAllText(ln.AppData("in/sub/b.PDF"), "b");
                 File.WriteAllText(ln.AppData("in/c.txt"), "c");
                 File.WriteAllText(Path.Combine(target, "a.pdf"), "old a");
-                TestSupport.WriteConfig(ln.Connection("Down", "pollingInterval='5'",
+                TestSupport.RunService(ln.Connection("Down", "pollingInterval='5'",
                     "<downloadFolder name='D' archive='true' overwrite='false'><source>in</source><target>" + target + "</target><archive>done</archive>" +
-                    "<filter enabled='true'>*.pdf</filter></downloadFolder>"));
-                TestSupport.ClearLog();
-                TestService service = new TestService();
-                service.Start();
-                try
-                {
-                    Assert.True(TestSupport.WaitUntil(() => File.Exists(ln.AppData("done/sub/b.PDF")) && File.Exists(ln.AppData("done/a.pdf"))));
-                }
-                finally
-                {
-                    service.Stop();
-                }
+                    "<filter enabled='true'>*.pdf</filter></downloadFolder>"),
+                    () => File.Exists(ln.AppData("done/sub/b.PDF")) && File.Exists(ln.AppData("done/a.pdf")));
 
                 Assert.Equal("old a", File.ReadAllText(Path.Combine(target, "a.pdf")));
                 Assert.Equal("new a", File.ReadAllText(Path.Combine(target, "a(1).pdf")));
@@ -111,20 +101,11 @@ namespace Dorveren.LN.Transfer.Tests
                 File.WriteAllText(Path.Combine(source, "run.exe"), "exe");
                 File.WriteAllText(Path.Combine(source, ".hidden.xml"), "hidden");
                 File.WriteAllText(ln.AppData("orders/o1.xml"), "old o1");
-                TestSupport.WriteConfig(ln.Connection("Up", "pollingInterval='5'",
-                    "<uploadFolder name='U' archive='true' overwrite='false'><source>" + source + "</source><target>orders</target><archive>" + archive + "</archive></uploadFolder>"));
-                TestService service = new TestService();
                 using (FileStream open = new FileStream(Path.Combine(source, "open.xml"), FileMode.Create, FileAccess.Write, System.IO.FileShare.None))
                 {
-                    service.Start();
-                    try
-                    {
-                        Assert.True(TestSupport.WaitUntil(() => File.Exists(Path.Combine(archive, "sub", "o2.xml")) && File.Exists(Path.Combine(archive, "o1.xml"))));
-                    }
-                    finally
-                    {
-                        service.Stop();
-                    }
+                    TestSupport.RunService(ln.Connection("Up", "pollingInterval='5'",
+                        "<uploadFolder name='U' archive='true' overwrite='false'><source>" + source + "</source><target>orders</target><archive>" + archive + "</archive></uploadFolder>"),
+                        () => File.Exists(Path.Combine(archive, "sub", "o2.xml")) && File.Exists(Path.Combine(archive, "o1.xml")));
                 }
 
                 Assert.Equal("old o1", File.ReadAllText(ln.AppData("orders/o1.xml")));
