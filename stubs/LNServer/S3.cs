@@ -109,7 +109,8 @@ namespace LNServer
 
         static void Poll()
         {
-            foreach (PrintItem item in Items().Where(i => i.Printer != null && Printers().ContainsKey(i.Printer)))
+            var printers = Printers();
+            foreach (PrintItem item in Items().Where(i => i.Printer != null && printers.ContainsKey(i.Printer)))
             {
                 string folder = TempKey + "/printers/" + PrinterId(item.Printer);
                 if (Option("poll-s3-for-print-item") != null)

@@ -18,12 +18,11 @@ namespace Dorveren.LN.Transfer.Utils
         {
             try
             {
-                using (PrintServer server = printerName.StartsWith(@"\\")
-                    ? new PrintServer(@"\\" + printerName.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries)[0], PrintSystemDesiredAccess.EnumerateServer)
-                    : new LocalPrintServer())
-                using (PrintQueue queue = printerName.StartsWith(@"\\")
-                    ? new PrintQueue(server, printerName.Split(new[] { '\\' }, 2, StringSplitOptions.RemoveEmptyEntries)[1], new[] { PrintQueueIndexedProperty.QueueStatus })
-                    : server.GetPrintQueue(printerName))
+                // Server and queue as Printer.Initialize splits them: "\\srv\q\x" is "srv" and "q\x".
+                bool remote = printerName.StartsWith(@"\\");
+                string[] parts = printerName.Split(new[] { '\\' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                using (PrintServer server = remote ? new PrintServer(@"\\" + parts[0], PrintSystemDesiredAccess.EnumerateServer) : new LocalPrintServer())
+                using (PrintQueue queue = remote ? new PrintQueue(server, parts[1], new[] { PrintQueueIndexedProperty.QueueStatus }) : server.GetPrintQueue(printerName))
                 using (PrintSystemJobInfo job = queue.AddJob("LN print item"))
                 {
                     contents.CopyTo(job.JobStream);
