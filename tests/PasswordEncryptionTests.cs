@@ -36,6 +36,13 @@ namespace Dorveren.LN.Transfer.Tests
             Assert.Equal("secret", parameters.Password);
         }
 
+        [Fact]
+        public void AnEmptyCipherDecryptsToEmptyAndBytesCompareByTheirBits()
+        {
+            Assert.Equal("", Adapter4Erp.impl.util.encryption.PasswordEncryption.getDecryptedPasswords(""));
+            Assert.True(Adapter4Erp.impl.util.encryption.BlockEncryption.areEqual(new byte[] { 0x80, 0x01 }, new sbyte[] { -128, 1 }));
+        }
+
         private static System.Xml.XmlNode LoadConnection(string xml)
         {
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();

@@ -168,11 +168,11 @@ namespace Dorveren.LN.Transfer.Tests
             using (LNServerStandIn ln = new LNServerStandIn())
             {
                 // Mono cannot reach the Active Directory forest, so nothing reaches LN and the
-                // message comes back as it went.
+                // message tells why.
                 string message = "unchanged";
                 client.UploadPrinters(ln.ConnectionData(), ref message);
 
-                Assert.Equal("unchanged", message);
+                Assert.Contains("not implemented", message);
                 Assert.DoesNotContain(ln.Lines, l => l.Contains("uploadPrinters"));
             }
         }

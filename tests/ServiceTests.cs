@@ -55,6 +55,28 @@ namespace Dorveren.LN.Transfer.Tests
         }
 
         [Fact]
+        public void AReloadOfAMalformedFileKeepsTheSettingsItHad()
+        {
+            TestSupport.WriteConfig("<connection name='Kept'>" + PRINTER_ONLY + "</connection>");
+            TestSupport.ClearLog();
+            TestService service = new TestService();
+            service.Start();
+            try
+            {
+                System.IO.File.WriteAllText(System.IO.Path.Combine(TestSupport.BinFolder, "config", "LNTransferConfig.xml"), "<cloudPrinting><connection");
+                System.Threading.Tasks.Task.Run(() => service.Command(LNTransferService.RELOAD_COMMAND)).Wait();
+            }
+            finally
+            {
+                service.Stop();
+            }
+
+            string[] log = TestSupport.LogLines();
+            Assert.Contains(log, l => l.StartsWith("Loading the configuration file failed"));
+            Assert.Equal(2, log.Count(l => l == "[Kept] Starting ConnectionAgent for connection ID 'Kept'"));
+        }
+
+        [Fact]
         public void TheServiceControllerStartsAndStopsTheServiceThroughItsHost()
         {
             TestSupport.WriteConfig("");

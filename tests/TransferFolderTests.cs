@@ -40,6 +40,25 @@ namespace Dorveren.LN.Transfer.Tests
         }
 
         [Fact]
+        public void AnArchiveBelowTheSourceAndAFolderThatFailedTheSanityCheckAreNotListed()
+        {
+            using (LNServerStandIn ln = new LNServerStandIn())
+            {
+                string target = TestSupport.NewFolder();
+                File.WriteAllText(ln.AppData("in/x/a.pdf"), "a");
+                TestSupport.RunService(ln.Connection("Nested", "pollingInterval='5'",
+                    "<downloadFolder name='B' archive='true'><source>in\\x</source><target>" + target + "</target><archive>in\\x\\done</archive></downloadFolder>" +
+                    "<downloadFolder name='Gone'><source>missing</source><target>" + target + "</target></downloadFolder>"),
+                    () => TestSupport.LogLines().Contains("[Nested] No files available in download folder 'B'"));
+
+                Assert.Equal(new[] { "a.pdf" }, Directory.GetFileSystemEntries(target).Select(Path.GetFileName).ToArray());
+                Assert.True(File.Exists(Path.Combine(ln.Data, "appdata", "in", "x", "done", "a.pdf")));
+                Assert.Contains("[Nested] Sanity check: Disabling DownloadFolder 'Gone' due to incorrect configuration", TestSupport.LogLines());
+                Assert.DoesNotContain("[Nested] Retrieving files in download folder 'Gone'", TestSupport.LogLines());
+            }
+        }
+
+        [Fact]
         public void ATempFileThatLNCouldNotDeleteIsDeletedOnALaterListing()
         {
             using (LNServerStandIn ln = new LNServerStandIn())

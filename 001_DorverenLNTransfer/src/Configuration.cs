@@ -63,7 +63,10 @@ namespace Dorveren.LN.Transfer
         {
             try
             {
-                configDocument.Load(configFile);
+                // Read into a new document, as a failed Load empties the document it reads into.
+                XmlDocument document = new XmlDocument();
+                document.Load(configFile);
+                configDocument = document;
             }
             catch (Exception e)
             {

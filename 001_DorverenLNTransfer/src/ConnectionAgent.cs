@@ -1121,12 +1121,13 @@ namespace Dorveren.LN.Transfer
                 return;
             }
 
+            // Folders that the sanity check disabled are left out.
             List<Task> tasks = new List<Task>();
-            foreach (DownloadFolder downloadFolder in transferFolders.Values.OfType<DownloadFolder>())
+            foreach (DownloadFolder downloadFolder in transferFolders.Values.OfType<DownloadFolder>().Where(f => f.IsEnabled))
             {
                 tasks.Add(ProcessDownloadFolderAsync(downloadFolder));
             }
-            foreach (UploadFolder uploadFolder in transferFolders.Values.OfType<UploadFolder>())
+            foreach (UploadFolder uploadFolder in transferFolders.Values.OfType<UploadFolder>().Where(f => f.IsEnabled))
             {
                 // Runs synchronously while the download listings started above are still pending.
                 ProcessUploadFolder(uploadFolder);

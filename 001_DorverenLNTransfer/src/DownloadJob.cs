@@ -55,7 +55,7 @@ namespace Dorveren.LN.Transfer
                 case STEP_DOWNLOAD:
                     if (await DownloadAsync())
                         nextStep = STEP_ARCHIVE;
-                    else
+                    else if (string.IsNullOrEmpty(ErrorMessage))
                         ErrorMessage = string.Format("Failed to download file '{0}'", filePath);
                     break;
                 case STEP_ARCHIVE:
@@ -64,7 +64,7 @@ namespace Dorveren.LN.Transfer
                         nextStep = AFTER_FINAL_STEP;
                         Status = JobStatus.SUCCEEDED;
                     }
-                    else
+                    else if (string.IsNullOrEmpty(ErrorMessage))
                         ErrorMessage = string.Format("Failed to {0} file '{1}'", downloadFolder.DoArchive ? "archive" : "delete", filePath);
                     break;
             }

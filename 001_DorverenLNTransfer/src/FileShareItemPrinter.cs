@@ -1,6 +1,7 @@
 using Dorveren.LN.Transfer.Utils;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -40,11 +41,9 @@ namespace Dorveren.LN.Transfer
         public Task<PrintResult> PrintAsync(PrintItem printItem)
         {
             Boolean overwriteExisting = false;
-            // The path is inserted into the XPath literal as it stands, so a path containing a
-            // single quote yields an invalid expression and SelectSingleNode throws before any
-            // task is started.
-            string xpath = "./fileShare[@path='" + printItem.Printer.UNCPath + "']";
-            XmlElement printerElem = this.Configuration.SelectSingleNode(xpath) as XmlElement;
+            // The path is compared with each element's attribute, not put into an XPath literal,
+            // so any character in it matches.
+            XmlElement printerElem = this.Configuration.SelectNodes("./fileShare").OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("path") == printItem.Printer.UNCPath);
             if (printerElem != null)
             {
                 string overwriteString = printerElem.GetAttribute("overwriteExisting");

@@ -119,7 +119,7 @@ namespace Dorveren.LN.Transfer
             }
         }
 
-        private void ActivateWorker()
+        internal void ActivateWorker()
         {
             foreach (var worker in workerPool)
             {

@@ -44,6 +44,9 @@ namespace Dorveren.LN.Transfer
             }
             Busy = false;
             log.DebugFormat(connection, "Worker '{0}' has finished working", name);
+            // A job pushed after the loop found the queue empty saw this worker busy and woke no one.
+            if (!queue.Empty)
+                queue.ActivateWorker();
         }
 
         private async Task RemoveJobIDAsync(string id)

@@ -66,16 +66,17 @@ namespace Dorveren.LN.Transfer
             foreach (string connectionID in connectionIDs)
             {
                 ConnectionAgent agent = CreateConnectionAgent(connectionID, configuration);
-                if (agent.Enabled)
+                // A second enabled connection with the same name is not started: it would get the
+                // first one's element anyway.
+                if (agent.Enabled && !connectionAgentsByID.ContainsKey(connectionID))
                 {
-                    // A second enabled connection with the same name makes Add throw, and agents
-                    // started before it keep running.
                     connectionAgentsByID.Add(connectionID, agent);
                     agent.Start();
                 }
                 else
                 {
-                    // Disabled agents are never stored, so Stop only reaches running ones.
+                    // Disabled and duplicate agents are never stored, so Stop only reaches running
+                    // ones.
                     agent.Dispose();
                 }
             }

@@ -84,6 +84,7 @@ namespace Dorveren.LN.Transfer
             get
             {
                 PrinterCache printer = null;
+                DateTime lastCall;
                 lock (lockObject)
                 {
                     if (!printers.ContainsKey(uncName))
@@ -96,12 +97,13 @@ namespace Dorveren.LN.Transfer
                         printers.Add(uncName, printerCache);
                     }
                     printer = printers[uncName];
+                    lastCall = printer.lastCall;
                     log.DebugFormat(connection, LNTransferAgent.RESOURCES.getFormattedString("2068T", uncName, printer.status));
                 }
 
-                // The entry is read and written outside the lock, so two threads may both query
-                // the server; the later result wins.
-                TimeSpan diff = DateTime.Now - printer.lastCall;
+                // The server is asked outside the lock, so two threads may both query it; the
+                // first result is kept.
+                TimeSpan diff = DateTime.Now - lastCall;
                 int cacheMin = IsOffline(printer.status) ? OFFLINE_WAIT : ONLINE_WAIT;
                 if (diff.TotalMinutes < cacheMin)
                 {
@@ -128,8 +130,15 @@ namespace Dorveren.LN.Transfer
                         queue = new PrintQueue(server, queueName, QUEUE_PROPERTY_FILTER);
                     }
                     rc = queue.QueueStatus;
-                    printer.lastCall = DateTime.Now;
-                    printer.status = rc;
+                    lock (lockObject)
+                    {
+                        // A status forced while the server was asked is kept.
+                        if (printer.lastCall == lastCall)
+                        {
+                            printer.lastCall = DateTime.Now;
+                            printer.status = rc;
+                        }
+                    }
                     TimeSpan duration = DateTime.Now - start;
                     // Calls taking over 10 seconds are logged, as they hold up the caller.
                     if (duration.TotalSeconds > 10)

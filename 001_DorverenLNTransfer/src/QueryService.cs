@@ -76,8 +76,10 @@ namespace Dorveren.LN.Transfer
 
                 message = itemRetriever.UploadPrintersAsync().Result;
             }
-            catch
+            catch (Exception ex)
             {
+                // The retriever has logged the failure; the caller gets its message.
+                message = GetExceptionMessage(ex);
             }
             finally 
             { 

@@ -61,7 +61,7 @@ namespace Dorveren.LN.Transfer
 				case STEP_UPLOAD:
 					if (await UploadAsync()) {
 						nextStep = STEP_ARCHIVE;
-					} else {
+					} else if (String.IsNullOrEmpty(this.ErrorMessage)) {
 						this.ErrorMessage = String.Format("Failed to upload file '{0}'", this.filePath);
 					}
 					break;
@@ -87,8 +87,7 @@ namespace Dorveren.LN.Transfer
 				UploadJob.log.InfoFormat(ConnectionId(), "Starting upload of file '{0}' to upload folder '{1}' ({2})", this.filePath, this.uploadFolder.Name, this.uploadFolder.TargetFolder);
 				return await this.handler.UploadFileAsync(this.uploadFolder, this.filePath);
 			} catch (Exception e) {
-				// This message is overwritten by the caller's generic message, because UploadAsync
-				// returns false.
+				// The caller keeps this message in place of its generic one.
 				ErrorMessage = String.Format("Failed to upload file '{0}' with exception: {1}", filePath, e.Message);
 				return false;
 			}

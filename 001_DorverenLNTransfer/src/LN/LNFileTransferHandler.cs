@@ -51,7 +51,7 @@ namespace Dorveren.LN.Transfer.LN
             // The archive folder is excluded from the listing only when it lies below the source
             // folder. For example, source "in" with archive "in/done" sends excludes = { "done" },
             // so files that were already archived are not listed again.
-            if (folder.DoArchive && folder.ArchiveFolder.Replace('\\', '/').StartsWith(folder.SourceFolder + '/'))
+            if (folder.DoArchive && folder.ArchiveFolder.Replace('\\', '/').StartsWith(request.parent + '/'))
             {
                 // The prefix length is SourceFolder.Length + 1 so that the separating '/' is
                 // dropped along with the source folder.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -29,10 +30,11 @@ namespace Dorveren.LN.Transfer.Utils
         /// </summary>
         private static Dictionary<string, ExpiringS3Client> clientCache = new Dictionary<string, ExpiringS3Client>();
         /// <summary>
-        /// Read and written without lockObject. A null value is kept, so a failed tenant-data
-        /// request is never retried for that connection while the process runs.
+        /// Read and written without lockObject, so concurrent callers may both ask for the tenant
+        /// data. A null value is kept, so a failed tenant-data request is never retried for that
+        /// connection while the process runs.
         /// </summary>
-        private static Dictionary<string, TenantDataInfo> tenantDataCache = new Dictionary<string, TenantDataInfo>();
+        private static ConcurrentDictionary<string, TenantDataInfo> tenantDataCache = new ConcurrentDictionary<string, TenantDataInfo>();
         /// <summary>
         /// 5 * 2^20 = 5,242,880 bytes, the part size for multipart uploads unless the file is
         /// larger than 10,000 parts of this size.
@@ -55,7 +57,7 @@ namespace Dorveren.LN.Transfer.Utils
         {
             private SemaphoreSlim entrySemaphore;
             private SemaphoreSlim exitSemaphore;
-            private Queue<T> queue;
+            private ConcurrentQueue<T> queue;
             private bool completed;
             private bool disposed;
 
@@ -77,7 +79,7 @@ namespace Dorveren.LN.Transfer.Utils
 
             public LimitedQueue(int size)
             {
-                queue = new Queue<T>();
+                queue = new ConcurrentQueue<T>();
                 entrySemaphore = new SemaphoreSlim(size);
                 exitSemaphore = new SemaphoreSlim(0);
             }
@@ -93,7 +95,7 @@ namespace Dorveren.LN.Transfer.Utils
                     throw new InvalidOperationException("Cannot add items to completed queue");
                 }
                 // The slot is taken before the enqueue and the exit count is released only after
-                // it, so TakeAsync never dequeues from an empty Queue.
+                // it, so a TakeAsync woken by an add always finds its item.
                 await entrySemaphore.WaitAsync(cancellationToken);
                 queue.Enqueue(item);
                 exitSemaphore.Release();
@@ -101,7 +103,8 @@ namespace Dorveren.LN.Transfer.Utils
 
             /// <summary>
             /// Throws only when no more items can arrive. If the queue is completed but still holds
-            /// items, the call still succeeds.
+            /// items, the call still succeeds. A wait that CompleteAdding ends with nothing queued
+            /// returns default(T).
             /// </summary>
             public async Task<T> TakeAsync(CancellationToken cancellationToken = default)
             {
@@ -112,7 +115,11 @@ namespace Dorveren.LN.Transfer.Utils
                 // Waits until an item has been enqueued. Cancelling the token ends the wait with
                 // OperationCanceledException and takes nothing.
                 await exitSemaphore.WaitAsync(cancellationToken);
-                var item = queue.Dequeue();
+                T item;
+                if (!queue.TryDequeue(out item))
+                {
+                    return default(T);
+                }
                 // Frees the slot so that a producer blocked in AddAsync can go on.
                 entrySemaphore.Release();
                 return item;
@@ -120,8 +127,10 @@ namespace Dorveren.LN.Transfer.Utils
 
             public void CompleteAdding()
             {
-                // Only stops later adds. Items already queued can still be taken.
+                // Only stops later adds. Items already queued can still be taken, and a TakeAsync
+                // waiting for an item that will not come is released.
                 completed = true;
+                exitSemaphore.Release();
             }
 
             public void Dispose()
@@ -312,11 +321,11 @@ namespace Dorveren.LN.Transfer.Utils
                 GetTenantDataResponse getTenantDataResponse = HandleSendMessage<GetTenantDataRequest, GetTenantDataResponse>(lnMessageHandler, new GetTenantDataRequest(), debugMessage);
                 if (getTenantDataResponse == null)
                 {
-                    tenantDataCache.Add(connectionName, null);
+                    tenantDataCache[connectionName] = null;
                 }
                 else
                 {
-                    tenantDataCache.Add(connectionName, getTenantDataResponse.tenantDataInfo);
+                    tenantDataCache[connectionName] = getTenantDataResponse.tenantDataInfo;
                 }
             }
             return tenantDataCache[connectionName];
@@ -446,7 +455,7 @@ namespace Dorveren.LN.Transfer.Utils
             GetFederationTokenRequest getFederationTokenRequest = new GetFederationTokenRequest();
             getFederationTokenRequest.bucketType = (int)bucketType;
             GetFederationTokenResponse getFederationTokenResponse = HandleSendMessage<GetFederationTokenRequest, GetFederationTokenResponse>(lnMessageHandler, getFederationTokenRequest, debugMessage);
-            if (getFederationTokenResponse == null)
+            if (getFederationTokenResponse == null || getFederationTokenResponse.federationToken == null)
             {
                 clientCache[connectionName] = null;
             }
@@ -709,11 +718,12 @@ namespace Dorveren.LN.Transfer.Utils
                 BucketName = s3bucket,
                 Key = s3key + "/" + sFolder + "/" + filePath
             };
+            GetObjectResponse response = null;
             try
             {
                 s3client.StartBusy();
                 log.Debug(lnMessageHandler.Connection.ConnectionParameters.ConnectionName, "Download from S3 " + filePath);
-                GetObjectResponse response = await s3client.GetObjectAsync(request);
+                response = await s3client.GetObjectAsync(request);
                 if (response.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                 {
                     string destination = Path.Combine(folder.TargetFolder, filePath);
@@ -761,6 +771,7 @@ namespace Dorveren.LN.Transfer.Utils
             }
             finally
             {
+                response?.Dispose();
                 s3client.EndBusy();
             }
         }
@@ -1020,6 +1031,13 @@ namespace Dorveren.LN.Transfer.Utils
                 // deadlock as soon as the queue fills.
                 Task adding = AddUploadPartsAsync(lnMessageHandler, taskQueue, uploadId, s3bucket, s3key, sourcePath, bucketType, ctSource.Token);
                 Task<List<UploadPartResponse>> consume = HandleUploadPartsAsync(lnMessageHandler.Connection.ConnectionParameters.ConnectionName, taskQueue, sourcePath, ctSource.Token);
+                // A failed part ends the consume loop: the add loop, which may be waiting for a
+                // slot, is then cancelled.
+                await Task.WhenAny(adding, consume);
+                if (consume.IsFaulted)
+                {
+                    ctSource.Cancel();
+                }
                 // Wait for the add loop to finish before moving on.
                 // The consume loop will also finish as soon as the add loop has marked
                 // the queue as completed.
@@ -1184,11 +1202,12 @@ namespace Dorveren.LN.Transfer.Utils
                 // A new client is looked up for every part, so a long upload switches to a renewed
                 // token when the cached one comes close to expiry.
                 ExpiringS3Client s3client = GetClient(lnMessageHandler, bucketType);
+                Task<UploadPartResponse> uploading = null;
                 try
                 {
                     log.DebugFormat(lnMessageHandler.Connection.ConnectionParameters.ConnectionName, "Starting upload of part {0} for file {1}", partNumber, sourcePath);
                     s3client.StartBusy();
-                    Task<UploadPartResponse> uploading = s3client.UploadPartAsync(uploadRequest, cancellationToken);
+                    uploading = s3client.UploadPartAsync(uploadRequest, cancellationToken);
                     // The task is already running before AddAsync waits for a queue slot, so up to
                     // one more part than the queue size can be in flight.
                     await taskQueue.AddAsync(uploading, cancellationToken);
@@ -1201,9 +1220,12 @@ namespace Dorveren.LN.Transfer.Utils
                 }
                 finally
                 {
-                    // EndBusy runs once the task is queued, not once the upload finishes, so a
-                    // renewed client can be disposed while its parts are still uploading.
-                    s3client.EndBusy();
+                    // EndBusy runs once the part's upload finishes, so a renewed client is not
+                    // disposed while its parts are still uploading.
+                    if (uploading == null)
+                        s3client.EndBusy();
+                    else
+                        uploading.ContinueWith(t => s3client.EndBusy());
                 }
                 partNumber++;
                 filePosition += partSize;
@@ -1232,7 +1254,12 @@ namespace Dorveren.LN.Transfer.Utils
                 {
                     // The outer await takes the next queued task and the inner await waits for
                     // that part's upload to finish.
-                    UploadPartResponse uploadResponse = await (await taskQueue.TakeAsync(cancellationToken));
+                    Task<UploadPartResponse> part = await taskQueue.TakeAsync(cancellationToken);
+                    if (part == null)
+                    {
+                        break;
+                    }
+                    UploadPartResponse uploadResponse = await part;
                     log.DebugFormat(conn, "Completed upload of part {0} of file {1}", uploadResponse.PartNumber, sourcePath);
                     responses.Add(uploadResponse);
                 }
@@ -1262,6 +1289,10 @@ namespace Dorveren.LN.Transfer.Utils
             completeRequest.AddPartETags(responses);
             
             ExpiringS3Client s3client = GetClient(lnMessageHandler, bucketType);
+            if (s3client == null)
+            {
+                return false;
+            }
 
             try
             {
@@ -1302,6 +1333,10 @@ namespace Dorveren.LN.Transfer.Utils
             };
             // Abort does not create a new task in the task queue so we don't wrap this in taskQueue.AddAsync()
             ExpiringS3Client s3client = GetClient(lnMessagehandler, bucketType);
+            if (s3client == null)
+            {
+                return;
+            }
             try
             {
                 s3client.StartBusy();
@@ -1455,6 +1490,7 @@ namespace Dorveren.LN.Transfer.Utils
             }
             finally
             {
+                response?.Dispose();
                 s3client.EndBusy();
             }
             return status;

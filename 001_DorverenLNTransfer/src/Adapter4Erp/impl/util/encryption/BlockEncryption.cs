@@ -15,7 +15,7 @@ namespace Adapter4Erp.impl.util.encryption
 			}
 			for (int i = 0; i < length; i++)
 			{
-				if (a[i] != b[i])
+				if ((sbyte)a[i] != b[i])
 				{
 					return false;
 				}
@@ -94,7 +94,7 @@ namespace Adapter4Erp.impl.util.encryption
 			sbyte[] decrypted = new sbyte[cipheredLength];
 			sbyte[] block = new sbyte[BLOCKSIZE];
 			sbyte[] block16 = new sbyte[BLOCKSIZE];
-			int numBlock = (cipheredLength - 1) / BLOCKSIZE + 1;
+			int numBlock = (cipheredLength + BLOCKSIZE - 1) / BLOCKSIZE;
 			for (int i = 0; i < numBlock; i++)
 			{
 				blockCopy(block16, ciphered, i, 0);
@@ -130,7 +130,7 @@ namespace Adapter4Erp.impl.util.encryption
 			sbyte[] decrypted = new sbyte[cipheredLength];
 			sbyte[] block = new sbyte[BLOCKSIZE];
 			sbyte[] block16 = new sbyte[BLOCKSIZE];
-			int numBlock = (cipheredLength - 1) / BLOCKSIZE + 1;
+			int numBlock = (cipheredLength + BLOCKSIZE - 1) / BLOCKSIZE;
 			for (int i = 0; i < numBlock; i++)
 			{
 				blockCopy(block16, ciphered, i, 0);
