@@ -126,6 +126,11 @@ namespace Dorveren.LN.Transfer.Tests
                 Assert.Contains("The folder is available.", Answer(console, SnapInWindow.Find<Button>(form, "testButton").PerformClick));
                 string file = Path.Combine(share, "a.txt");
                 File.WriteAllText(file, "a");
+                // Browse from a command at the root opens the file dialog there.
+                SnapInWindow.Find<TextBox>(form, "commandTextBox").Text = "/";
+                console.OnDialog(dialog => SnapInWindow.Click(dialog, "Cancel"));
+                SnapInWindow.Find<Button>(form, "browseButton").PerformClick();
+                Assert.True(console.DialogAnswered);
                 SnapInWindow.Find<TextBox>(form, "commandTextBox").Text = "/bin/sh";
                 SnapInWindow.Find<TextBox>(form, "argumentsTextBox").Text = "-c \"exit 4\"";
                 console.OnDialog(dialog =>

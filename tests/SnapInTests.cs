@@ -141,6 +141,36 @@ namespace Dorveren.LN.Transfer.Tests
         }
 
         [Fact]
+        public void RevertDropsAnAddedConnectionOfAnExistingNameAndClosingAsksToSaveAnAddedOne()
+        {
+            TestSupport.WriteConfig("<connection name='A'>" + LN + "</connection>");
+            using (SnapInWindow console = new SnapInWindow())
+            {
+                console.Select(console.SnapIn.RootNode);
+                foreach (string name in new[] { "A", "B" })
+                {
+                    console.OnDialog(dialog =>
+                    {
+                        SnapInWindow.Find<TextBox>(dialog, "ConnectionIDTextBox").Text = name;
+                        return SnapInWindow.Click(dialog, "OK");
+                    });
+                    console.Action("Add connection");
+                    if (name == "A")
+                    {
+                        console.Action("Revert");
+                        Assert.Equal(new[] { "A (enabled)" }, console.SnapIn.RootNode.Children.Select(c => c.DisplayName).ToArray());
+                    }
+                }
+
+                bool asked = false;
+                console.OnDialog(dialog => asked = SnapInWindow.Click(dialog, "Yes"));
+                console.Window.Close();
+                Assert.True(asked);
+                Assert.Equal(new[] { "A", "B" }, SavedConfig().SelectNodes("//connection").Cast<XmlElement>().Select(c => c.GetAttribute("name")).ToArray());
+            }
+        }
+
+        [Fact]
         public void ConfigureLoggingWritesTheLog4netConfig()
         {
             string config = Path.Combine(TestSupport.BinFolder, "config", "log4net.config");

@@ -78,7 +78,7 @@ namespace Dorveren.LN.Transfer.UI
                     // Local printer names match regardless of case.
                     if (((string)printer).ToLower().Equals(this.uncPathComboBox.Text.ToLower()))
                     {
-                        isValid = true;
+                        isValid = !usedNames.Contains(this.uncPathComboBox.Text, StringComparer.OrdinalIgnoreCase);
                     }
                 }
             }

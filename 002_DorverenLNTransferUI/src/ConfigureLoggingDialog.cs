@@ -82,8 +82,15 @@ namespace Dorveren.LN.Transfer.UI
 
         private void browseButton_Click(object sender, EventArgs e)
         {
-            this.openLogFileDialog.FileName = Path.GetFileName(this.logConfig.LogFile);
-            this.openLogFileDialog.InitialDirectory = Path.GetDirectoryName(this.logConfig.LogFile);
+            try
+            {
+                this.openLogFileDialog.FileName = Path.GetFileName(this.logConfig.LogFile);
+                this.openLogFileDialog.InitialDirectory = Path.GetDirectoryName(this.logConfig.LogFile);
+            }
+            catch (ArgumentException)
+            {
+                // An empty or invalid path leaves the dialog where it was.
+            }
             if (this.openLogFileDialog.ShowDialog() == DialogResult.OK)
             {
                 this.logConfig.LogFile = this.openLogFileDialog.FileName;

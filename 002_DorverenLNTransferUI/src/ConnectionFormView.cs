@@ -322,8 +322,9 @@ namespace Dorveren.LN.Transfer.UI
 		internal void Revert()
 		{
 			// Reloads the node from XML, then reparses the JSON so the cached URL and tenant match
-			// the reverted file before the UI refreshes.
+			// the reverted file before the UI refreshes; an empty JSON leaves them empty.
 			this.connectionNode.ReadPropertiesFromXml();
+			baseUrlInJson = tenantInJson = null;
 			ParseIonapiJson(IonapiJson);
 			UpdateUI();
 
@@ -345,9 +346,10 @@ namespace Dorveren.LN.Transfer.UI
 			this.connectionControl.testButton.Enabled = false;
 
 			string result = null;
+			QueryClient client = null;
 			try
 			{
-				QueryClient client = new QueryClient();
+				client = new QueryClient();
 
 				LNConnectionData connData = GetConnectionData();
 
@@ -359,6 +361,8 @@ namespace Dorveren.LN.Transfer.UI
 			}
 			catch
 			{
+				if (client != null)
+					client.Abort();
 				result = Properties.Resources.Error_CannotConnectToService;
 			}
 
@@ -375,9 +379,10 @@ namespace Dorveren.LN.Transfer.UI
 
 			string result = null;
 			MessageBoxIcon icon = MessageBoxIcon.Asterisk;
+			QueryClient client = null;
 			try
 			{
-				QueryClient client = new QueryClient();
+				client = new QueryClient();
 
 				LNConnectionData connData = GetConnectionData();
 
@@ -391,6 +396,8 @@ namespace Dorveren.LN.Transfer.UI
 			}
 			catch
 			{
+				if (client != null)
+					client.Abort();
 				result = Properties.Resources.Error_CannotUploadPrinters;
 				icon = MessageBoxIcon.Error;
 			}
@@ -447,12 +454,12 @@ namespace Dorveren.LN.Transfer.UI
             {
                 try
                 {
-                    // Cached values are reset before parsing, so a parse error leaves them empty
-                    // rather than holding the previous file's values.
-                    baseUrlInJson = String.Empty;
-                    tenantInJson = String.Empty;
+                    // Cached values are reset once the JSON parses, so a parse error leaves the
+                    // values of the JSON that is still stored.
                     JavaScriptSerializer jss = new JavaScriptSerializer();
                     Dictionary<string, object> dict = jss.Deserialize<Dictionary<string, object>>(jsonString);
+                    baseUrlInJson = String.Empty;
+                    tenantInJson = String.Empty;
 
                     object obj = null;
                     // A missing key or a non-string value yields null, which UpdateUI shows as

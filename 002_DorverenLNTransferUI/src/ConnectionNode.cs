@@ -505,8 +505,7 @@ namespace Dorveren.LN.Transfer.UI
 
 		/// <summary>
 		/// New folders start disabled. The dialog receives the existing keys, which cover both
-		/// download and upload folders. IsModified is not set here, unlike AddPrinter and
-		/// AddFileShare.
+		/// download and upload folders.
 		/// </summary>
 		void AddDownloadFolder() {
 			((LNTransferSnapIn) SnapIn).HandleIsModified();
@@ -523,6 +522,7 @@ namespace Dorveren.LN.Transfer.UI
 				transferFolderConfigurations[name] = downloadFolder;
 
 				AddChildNode(new DownloadFolderNode(downloadFolder), name);
+				SnapIn.IsModified = true;
 			}
 			dialog.Dispose();
 		}
@@ -540,6 +540,7 @@ namespace Dorveren.LN.Transfer.UI
 				transferFolderConfigurations[name] = uploadFolder;
 
 				AddChildNode(new UploadFolderNode(uploadFolder), name);
+				SnapIn.IsModified = true;
 			}
 			dialog.Dispose();
 		}
@@ -581,16 +582,19 @@ namespace Dorveren.LN.Transfer.UI
 
 		/// <summary>
 		/// Any failure, whether connecting or querying, yields an empty list instead of an error.
-		/// The client is closed only on success.
+		/// The client is closed on success and aborted on a failure.
 		/// </summary>
 		internal List<string> GetAvailablePrinters() {
 			List<string> printers = new List<string>();
+			QueryClient client = null;
 			try {
-					QueryClient client = new QueryClient();
+					client = new QueryClient();
 					LNConnectionData lnConnectionData = GetLnConnectionData();
 					printers.AddRange(client.GetAvailablePrinters(lnConnectionData));
 					client.Close();
 			} catch {
+				if (client != null)
+					client.Abort();
 			}
 			return printers;
 		}

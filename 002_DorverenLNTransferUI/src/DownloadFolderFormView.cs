@@ -187,7 +187,7 @@ namespace Dorveren.LN.Transfer.UI
          if (control.filenameFilterCheckBox.Checked && control.regexCheckBox.Checked)
          {
             String pattern = control.patternTextBox.Text;
-            RegexOptions options = control.caseSensitiveCheckBox.Checked ? RegexOptions.IgnoreCase : RegexOptions.None;
+            RegexOptions options = control.caseSensitiveCheckBox.Checked ? RegexOptions.None : RegexOptions.IgnoreCase;
             try
             {
                // The Regex is built only to prove the pattern parses. A bad pattern throws

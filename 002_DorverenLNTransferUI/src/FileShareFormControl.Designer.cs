@@ -92,8 +92,17 @@ namespace Dorveren.LN.Transfer.UI
         {
             if (!string.IsNullOrEmpty(commandTextBox.Text))
             {
-                System.IO.FileInfo fileInfo = new System.IO.FileInfo(commandTextBox.Text);
-                openFileDialog.InitialDirectory = fileInfo.Directory.FullName;
+                try
+                {
+                    // A root has no parent folder; a path that does not parse, such as a quoted
+                    // one, throws. Either leaves the dialog where it was.
+                    System.IO.FileInfo fileInfo = new System.IO.FileInfo(commandTextBox.Text);
+                    if (fileInfo.Directory != null)
+                        openFileDialog.InitialDirectory = fileInfo.Directory.FullName;
+                }
+                catch (ArgumentException)
+                {
+                }
             }
             openFileDialog.Title = Resources.OpenProgramDialog_title;
             openFileDialog.Filter = Resources.OpenProgramDialog_Filter;

@@ -178,6 +178,7 @@ namespace Dorveren.LN.Transfer.UI
             }
             catch (Exception ex)
             {
+                client.Abort();
                 Trace.TraceError("Exception occurred during Retry action: {0}", ex.Message);
             }
 
@@ -259,7 +260,10 @@ namespace Dorveren.LN.Transfer.UI
                 status = client.ExecuteCommand(null, command, arguments, filename, timeout);
                 client.Close();
             }
-            catch { }
+            catch
+            {
+                client.Abort();
+            }
             return status;
         }
 

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Configuration;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using Dorveren.LN.Transfer.UI.Properties;
 using System.Diagnostics.CodeAnalysis;
@@ -289,6 +290,7 @@ namespace Dorveren.LN.Transfer.UI
                 configDoc.DocumentElement.AppendChild(newConnection);
                 // Add a node for the new connection.
                 Children.Add(new ConnectionNode(newConnection));
+                base.SnapIn.IsModified = true;
             }
             add.Dispose();
         }
@@ -332,12 +334,16 @@ namespace Dorveren.LN.Transfer.UI
                 configDoc.LoadXml(@"<cloudPrinting/>");
             }
             // Children are matched to connection elements by name, so existing nodes are reloaded
-            // in place rather than recreated. Adding a second child with a name already in the
-            // dictionary throws, so child names must be distinct here.
+            // in place rather than recreated. A second child with a name already in the
+            // dictionary, such as one just added, is dropped with the nodes the file lacks.
             Dictionary<string, ConnectionNode> toRemove = new Dictionary<string, ConnectionNode>();
+            List<ConnectionNode> duplicates = new List<ConnectionNode>();
             foreach (ConnectionNode node in Children)
             {
-                toRemove.Add(node.Name, node);
+                if (toRemove.ContainsKey(node.Name))
+                    duplicates.Add(node);
+                else
+                    toRemove.Add(node.Name, node);
             }
             foreach (XmlNode connectonNode in configDoc.DocumentElement.ChildNodes)
             {
@@ -362,7 +368,7 @@ namespace Dorveren.LN.Transfer.UI
             }
             // Whatever is still in the dictionary had no matching element in the file, so its node
             // is dropped.
-            foreach (ConnectionNode node in toRemove.Values)
+            foreach (ConnectionNode node in toRemove.Values.Concat(duplicates))
             {
                 Children.Remove(node);
             }

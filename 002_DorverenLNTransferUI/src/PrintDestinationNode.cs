@@ -115,9 +115,9 @@ namespace Dorveren.LN.Transfer.UI
 
         public void UpdateDisplayName()
         {
-            // Assumes the parent is a ConnectionNode; a destination is shown enabled only when its
-            // parent is enabled too.
-            bool isParentJobEngineEnabled = ((ConnectionNode)Parent).IsEnabled;
+            // A destination is shown enabled only when its parent ConnectionNode is enabled too;
+            // before it has that parent it shows as disabled.
+            bool isParentJobEngineEnabled = Parent is ConnectionNode && ((ConnectionNode)Parent).IsEnabled;
             DisplayName = NodeUtils.GetDisplayName(PrintDestinationName, IsEnabled && isParentJobEngineEnabled);
         }
 

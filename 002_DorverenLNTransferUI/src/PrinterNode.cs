@@ -12,9 +12,10 @@ namespace Dorveren.LN.Transfer.UI
         {
             get
             {
+                QueryClient client = null;
                 try
                 {
-                    QueryClient client = new QueryClient();
+                    client = new QueryClient();
                     PrintQueueStatus status = client.GetPrinterStatus(this.PrintDestination.UNCPath);
                     client.Close();
                     if (status == PrintQueueStatus.None)
@@ -23,6 +24,8 @@ namespace Dorveren.LN.Transfer.UI
                 }
                 catch
                 {
+                    if (client != null)
+                        client.Abort();
                     return Properties.Resources.PrintQueueStatus_Unknown;
                 }
             }

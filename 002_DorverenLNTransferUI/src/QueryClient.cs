@@ -107,8 +107,9 @@ namespace Dorveren.LN.Transfer.UI
             {
                 result = base.Channel.ExecuteCommand(conn, command, arguments, fileName, timeout);
             }
-            catch
+            catch (Exception ex)
             {
+                Trace.TraceError("Query failed: {0}", ex.Message);
                 return null;
             }
             

@@ -27,6 +27,13 @@ namespace Dorveren.LN.Transfer.UI
             UpdateControlButtons();
         }
 
+        protected override void OnShutdown(SyncStatus status)
+        {
+            base.OnShutdown(status);
+
+            rootNode.StatusChanged -= new LNTransferRootNode.ServiceStatusChanged(rootNode_StatusChanged);
+        }
+
         private void rootNode_StatusChanged()
         {
             UpdateControlButtons();

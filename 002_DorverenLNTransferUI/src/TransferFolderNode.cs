@@ -165,7 +165,7 @@ namespace Dorveren.LN.Transfer.UI
 			get 
 			{ 
 				string storage = folderConfig.GetAttribute( "storage" );
-				if( storage != null )
+				if( !string.IsNullOrEmpty( storage ) )
 				{
 					try
 					{

@@ -180,7 +180,7 @@ namespace Dorveren.LN.Transfer.UI {
     internal string ValidateFilterPattern() {
       if (control.filenameFilterCheckBox.Checked && control.regexCheckBox.Checked) {
         string theRegex = control.patternTextBox.Text;
-        RegexOptions options = control.caseSensitiveCheckBox.Checked ? RegexOptions.IgnoreCase : RegexOptions.None;
+        RegexOptions options = control.caseSensitiveCheckBox.Checked ? RegexOptions.None : RegexOptions.IgnoreCase;
         try {
           new Regex(theRegex, options);
         } catch (ArgumentException ex) {
