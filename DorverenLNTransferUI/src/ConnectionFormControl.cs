@@ -57,13 +57,13 @@ namespace Dorveren.LN.Transfer.UI
             // These two strings must match the comparisons in authenticationTypeChanged exactly,
             // or neither field set is shown.
             this.authenticationTypeComboBox.Items.Clear();
-            this.authenticationTypeComboBox.Items.Add((object)"Basic");
-            this.authenticationTypeComboBox.Items.Add((object)"OAuth2");
+            this.authenticationTypeComboBox.Items.Add("Basic");
+            this.authenticationTypeComboBox.Items.Add("OAuth2");
             // Both values equal the designer defaults, so no ValueChanged fires before Initialize.
             // A different value here would run the handler while connectionFormView is still null
             // and throw.
-            this.pollingIntervalUpDown.Value = new Decimal(60);
-            this.pollingIntervalS3UpDown.Value = new Decimal(5);
+            this.pollingIntervalUpDown.Value = Constants.DEFAULT_INTERVAL;
+            this.pollingIntervalS3UpDown.Value = Constants.DEFAULT_INTERVAL_S3;
             this.keepOpenCheckBox.Enabled = false;
         }
 
@@ -157,26 +157,26 @@ namespace Dorveren.LN.Transfer.UI
         {
             // Environment, enabled, polling interval, keep-open and all-printers stay visible in
             // both modes. Only the fields below depend on the mode.
-            bool flag1 = (string)this.authenticationTypeComboBox.SelectedItem == "Basic";
-            bool flag2 = (string)this.authenticationTypeComboBox.SelectedItem == "OAuth2";
-            this.commandLabel.Visible = flag1;
-            this.commandTextBox.Visible = flag1;
-            this.usernameLabel.Visible = flag1;
-            this.usernameTextBox.Visible = flag1;
-            this.passwordLabel.Visible = flag1;
-            this.passwordTextBox.Visible = flag1;
-            this.baseURLLabel.Visible = flag1;
-            this.baseURLTextBox.Visible = flag1;
-            this.ionapiFileLabel.Visible = flag2;
-            this.ionapiFileTextBox.Visible = flag2;
-            this.browseButton.Visible = flag2;
-            this.tenantIDLabel.Visible = flag2;
-            this.tenantIDTextBox.Visible = flag2;
-            this.urlLabel.Visible = flag2;
-            this.urlTextBox.Visible = flag2;
-            this.pollingIntervalS3Label.Visible = flag2;
-            this.pollingIntervalS3UpDown.Visible = flag2;
-            this.secondsLabel2.Visible = flag2;
+            bool isBasic = (string)this.authenticationTypeComboBox.SelectedItem == "Basic";
+            bool isOAuth2 = (string)this.authenticationTypeComboBox.SelectedItem == "OAuth2";
+            this.commandLabel.Visible = isBasic;
+            this.commandTextBox.Visible = isBasic;
+            this.usernameLabel.Visible = isBasic;
+            this.usernameTextBox.Visible = isBasic;
+            this.passwordLabel.Visible = isBasic;
+            this.passwordTextBox.Visible = isBasic;
+            this.baseURLLabel.Visible = isBasic;
+            this.baseURLTextBox.Visible = isBasic;
+            this.ionapiFileLabel.Visible = isOAuth2;
+            this.ionapiFileTextBox.Visible = isOAuth2;
+            this.browseButton.Visible = isOAuth2;
+            this.tenantIDLabel.Visible = isOAuth2;
+            this.tenantIDTextBox.Visible = isOAuth2;
+            this.urlLabel.Visible = isOAuth2;
+            this.urlTextBox.Visible = isOAuth2;
+            this.pollingIntervalS3Label.Visible = isOAuth2;
+            this.pollingIntervalS3UpDown.Visible = isOAuth2;
+            this.secondsLabel2.Visible = isOAuth2;
         }
 
         private void uploadPrintersButton_Click(object sender, EventArgs e)
@@ -196,7 +196,7 @@ namespace Dorveren.LN.Transfer.UI
         {
             // The bound is inclusive. At 300 seconds keep-open is forced on and locked; from 301
             // the user's saved choice applies.
-            if ((int)this.pollingIntervalUpDown.Value <= 300)
+            if ((int)this.pollingIntervalUpDown.Value <= Constants.KEEP_OPEN_THRESHOLD)
             {
                 this.keepOpenCheckBox.Enabled = false;
                 this.keepOpenCheckBox.Checked = true;
@@ -217,14 +217,14 @@ namespace Dorveren.LN.Transfer.UI
         /// </summary>
         internal void adjustMinPollInterval(int minValue)
         {
-            int num = (int)this.pollingIntervalUpDown.Minimum;
+            int minimum = (int)this.pollingIntervalUpDown.Minimum;
             // Skips the work when the bound is unchanged. A lower minValue only relaxes the bound
             // and leaves Value as it is.
-            if (minValue == num)
+            if (minValue == minimum)
                 return;
             if ((int)this.pollingIntervalUpDown.Value < minValue)
-                this.pollingIntervalUpDown.Value = (Decimal)minValue;
-            this.pollingIntervalUpDown.Minimum = (Decimal)minValue;
+                this.pollingIntervalUpDown.Value = minValue;
+            this.pollingIntervalUpDown.Minimum = minValue;
         }
 
         private void ConnectionFormControl_Load(object sender, EventArgs e)
@@ -241,7 +241,7 @@ namespace Dorveren.LN.Transfer.UI
 
         private void InitializeComponent()
         {
-            this.components = (IContainer)new Container();
+            this.components = new Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ConnectionFormControl));
             this.baseURLLabel = new Label();
             this.baseURLTextBox = new TextBox();
@@ -284,56 +284,56 @@ namespace Dorveren.LN.Transfer.UI
             this.pollingIntervalS3UpDown.BeginInit();
             this.panel1.SuspendLayout();
             this.SuspendLayout();
-            resources.ApplyResources((object)this.baseURLLabel, "baseURLLabel");
+            resources.ApplyResources(this.baseURLLabel, "baseURLLabel");
             this.baseURLLabel.Name = "baseURLLabel";
-            resources.ApplyResources((object)this.baseURLTextBox, "baseURLTextBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.baseURLTextBox, 3);
+            resources.ApplyResources(this.baseURLTextBox, "baseURLTextBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.baseURLTextBox, 3);
             this.baseURLTextBox.Name = "baseURLTextBox";
             this.baseURLTextBox.TextChanged += new EventHandler(this.baseURLTextBox_TextChanged);
-            resources.ApplyResources((object)this.environmentLabel, "environmentLabel");
+            resources.ApplyResources(this.environmentLabel, "environmentLabel");
             this.environmentLabel.Name = "environmentLabel";
-            resources.ApplyResources((object)this.environmentTextBox, "environmentTextBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.environmentTextBox, 3);
+            resources.ApplyResources(this.environmentTextBox, "environmentTextBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.environmentTextBox, 3);
             this.environmentTextBox.Name = "environmentTextBox";
             this.environmentTextBox.TextChanged += new EventHandler(this.environmentTextBox_TextChanged);
-            resources.ApplyResources((object)this.commandLabel, "commandLabel");
+            resources.ApplyResources(this.commandLabel, "commandLabel");
             this.commandLabel.Name = "commandLabel";
-            resources.ApplyResources((object)this.commandTextBox, "commandTextBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.commandTextBox, 3);
+            resources.ApplyResources(this.commandTextBox, "commandTextBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.commandTextBox, 3);
             this.commandTextBox.Name = "commandTextBox";
             this.commandTextBox.TextChanged += new EventHandler(this.commandTextBox_TextChanged);
-            resources.ApplyResources((object)this.usernameLabel, "usernameLabel");
+            resources.ApplyResources(this.usernameLabel, "usernameLabel");
             this.usernameLabel.Name = "usernameLabel";
-            resources.ApplyResources((object)this.usernameTextBox, "usernameTextBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.usernameTextBox, 3);
+            resources.ApplyResources(this.usernameTextBox, "usernameTextBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.usernameTextBox, 3);
             this.usernameTextBox.Name = "usernameTextBox";
             this.usernameTextBox.TextChanged += new EventHandler(this.usernameTextBox_TextChanged);
-            resources.ApplyResources((object)this.passwordLabel, "passwordLabel");
+            resources.ApplyResources(this.passwordLabel, "passwordLabel");
             this.passwordLabel.Name = "passwordLabel";
-            resources.ApplyResources((object)this.passwordTextBox, "passwordTextBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.passwordTextBox, 3);
+            resources.ApplyResources(this.passwordTextBox, "passwordTextBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.passwordTextBox, 3);
             this.passwordTextBox.Name = "passwordTextBox";
             this.passwordTextBox.UseSystemPasswordChar = true;
             this.passwordTextBox.TextChanged += new EventHandler(this.passwordTextBox_TextChanged);
-            resources.ApplyResources((object)this.enabledCheckBox, "enabledCheckBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.enabledCheckBox, 3);
+            resources.ApplyResources(this.enabledCheckBox, "enabledCheckBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.enabledCheckBox, 3);
             this.enabledCheckBox.Name = "enabledCheckBox";
             this.enabledCheckBox.UseVisualStyleBackColor = true;
             this.enabledCheckBox.CheckedChanged += new EventHandler(this.enabledCheckBox_CheckedChanged);
-            resources.ApplyResources((object)this.tenantIDLabel, "tenantIDLabel");
+            resources.ApplyResources(this.tenantIDLabel, "tenantIDLabel");
             this.tenantIDLabel.Name = "tenantIDLabel";
-            resources.ApplyResources((object)this.tenantIDTextBox, "tenantIDTextBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.tenantIDTextBox, 3);
+            resources.ApplyResources(this.tenantIDTextBox, "tenantIDTextBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.tenantIDTextBox, 3);
             this.tenantIDTextBox.Name = "tenantIDTextBox";
             this.tenantIDTextBox.ReadOnly = true;
-            resources.ApplyResources((object)this.allPrintersCheckBox, "allPrintersCheckBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.allPrintersCheckBox, 3);
+            resources.ApplyResources(this.allPrintersCheckBox, "allPrintersCheckBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.allPrintersCheckBox, 3);
             this.allPrintersCheckBox.Name = "allPrintersCheckBox";
             this.allPrintersCheckBox.UseVisualStyleBackColor = true;
             this.allPrintersCheckBox.CheckedChanged += new EventHandler(this.allPrintersCheckBox_CheckedChanged);
-            resources.ApplyResources((object)this.pollingIntervalLabel, "pollingIntervalLabel");
+            resources.ApplyResources(this.pollingIntervalLabel, "pollingIntervalLabel");
             this.pollingIntervalLabel.Name = "pollingIntervalLabel";
-            resources.ApplyResources((object)this.pollingIntervalUpDown, "pollingIntervalUpDown");
+            resources.ApplyResources(this.pollingIntervalUpDown, "pollingIntervalUpDown");
             this.pollingIntervalUpDown.Maximum = new Decimal(new int[4]
             {
         99999,
@@ -357,44 +357,44 @@ namespace Dorveren.LN.Transfer.UI
         0
             });
             this.pollingIntervalUpDown.ValueChanged += new EventHandler(this.pollingIntervalUpDown_ValueChanged);
-            resources.ApplyResources((object)this.secondsLabel, "secondsLabel");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.secondsLabel, 2);
+            resources.ApplyResources(this.secondsLabel, "secondsLabel");
+            this.tableLayoutPanel1.SetColumnSpan(this.secondsLabel, 2);
             this.secondsLabel.Name = "secondsLabel";
-            resources.ApplyResources((object)this.tableLayoutPanel1, "tableLayoutPanel1");
-            this.tableLayoutPanel1.Controls.Add((Control)this.secondsLabel2, 2, 11);
-            this.tableLayoutPanel1.Controls.Add((Control)this.pollingIntervalS3UpDown, 1, 11);
-            this.tableLayoutPanel1.Controls.Add((Control)this.pollingIntervalS3Label, 0, 11);
-            this.tableLayoutPanel1.Controls.Add((Control)this.urlTextBox, 1, 9);
-            this.tableLayoutPanel1.Controls.Add((Control)this.enabledCheckBox, 0, 0);
-            this.tableLayoutPanel1.Controls.Add((Control)this.pollingIntervalUpDown, 1, 10);
-            this.tableLayoutPanel1.Controls.Add((Control)this.passwordLabel, 0, 7);
-            this.tableLayoutPanel1.Controls.Add((Control)this.pollingIntervalLabel, 0, 10);
-            this.tableLayoutPanel1.Controls.Add((Control)this.usernameTextBox, 1, 6);
-            this.tableLayoutPanel1.Controls.Add((Control)this.usernameLabel, 0, 6);
-            this.tableLayoutPanel1.Controls.Add((Control)this.commandTextBox, 1, 5);
-            this.tableLayoutPanel1.Controls.Add((Control)this.tenantIDLabel, 0, 8);
-            this.tableLayoutPanel1.Controls.Add((Control)this.environmentLabel, 0, 4);
-            this.tableLayoutPanel1.Controls.Add((Control)this.commandLabel, 0, 5);
-            this.tableLayoutPanel1.Controls.Add((Control)this.environmentTextBox, 1, 4);
-            this.tableLayoutPanel1.Controls.Add((Control)this.ionapiFileLabel, 0, 2);
-            this.tableLayoutPanel1.Controls.Add((Control)this.ionapiFileTextBox, 1, 2);
-            this.tableLayoutPanel1.Controls.Add((Control)this.secondsLabel, 2, 10);
-            this.tableLayoutPanel1.Controls.Add((Control)this.passwordTextBox, 1, 7);
-            this.tableLayoutPanel1.Controls.Add((Control)this.tenantIDTextBox, 1, 8);
-            this.tableLayoutPanel1.Controls.Add((Control)this.baseURLLabel, 0, 3);
-            this.tableLayoutPanel1.Controls.Add((Control)this.baseURLTextBox, 1, 3);
-            this.tableLayoutPanel1.Controls.Add((Control)this.authenticationTypeLabel, 0, 1);
-            this.tableLayoutPanel1.Controls.Add((Control)this.authenticationTypeComboBox, 1, 1);
-            this.tableLayoutPanel1.Controls.Add((Control)this.browseButton, 3, 2);
-            this.tableLayoutPanel1.Controls.Add((Control)this.urlLabel, 0, 9);
-            this.tableLayoutPanel1.Controls.Add((Control)this.panel1, 0, 14);
-            this.tableLayoutPanel1.Controls.Add((Control)this.allPrintersCheckBox, 0, 13);
-            this.tableLayoutPanel1.Controls.Add((Control)this.keepOpenCheckBox, 0, 12);
+            resources.ApplyResources(this.tableLayoutPanel1, "tableLayoutPanel1");
+            this.tableLayoutPanel1.Controls.Add(this.secondsLabel2, 2, 11);
+            this.tableLayoutPanel1.Controls.Add(this.pollingIntervalS3UpDown, 1, 11);
+            this.tableLayoutPanel1.Controls.Add(this.pollingIntervalS3Label, 0, 11);
+            this.tableLayoutPanel1.Controls.Add(this.urlTextBox, 1, 9);
+            this.tableLayoutPanel1.Controls.Add(this.enabledCheckBox, 0, 0);
+            this.tableLayoutPanel1.Controls.Add(this.pollingIntervalUpDown, 1, 10);
+            this.tableLayoutPanel1.Controls.Add(this.passwordLabel, 0, 7);
+            this.tableLayoutPanel1.Controls.Add(this.pollingIntervalLabel, 0, 10);
+            this.tableLayoutPanel1.Controls.Add(this.usernameTextBox, 1, 6);
+            this.tableLayoutPanel1.Controls.Add(this.usernameLabel, 0, 6);
+            this.tableLayoutPanel1.Controls.Add(this.commandTextBox, 1, 5);
+            this.tableLayoutPanel1.Controls.Add(this.tenantIDLabel, 0, 8);
+            this.tableLayoutPanel1.Controls.Add(this.environmentLabel, 0, 4);
+            this.tableLayoutPanel1.Controls.Add(this.commandLabel, 0, 5);
+            this.tableLayoutPanel1.Controls.Add(this.environmentTextBox, 1, 4);
+            this.tableLayoutPanel1.Controls.Add(this.ionapiFileLabel, 0, 2);
+            this.tableLayoutPanel1.Controls.Add(this.ionapiFileTextBox, 1, 2);
+            this.tableLayoutPanel1.Controls.Add(this.secondsLabel, 2, 10);
+            this.tableLayoutPanel1.Controls.Add(this.passwordTextBox, 1, 7);
+            this.tableLayoutPanel1.Controls.Add(this.tenantIDTextBox, 1, 8);
+            this.tableLayoutPanel1.Controls.Add(this.baseURLLabel, 0, 3);
+            this.tableLayoutPanel1.Controls.Add(this.baseURLTextBox, 1, 3);
+            this.tableLayoutPanel1.Controls.Add(this.authenticationTypeLabel, 0, 1);
+            this.tableLayoutPanel1.Controls.Add(this.authenticationTypeComboBox, 1, 1);
+            this.tableLayoutPanel1.Controls.Add(this.browseButton, 3, 2);
+            this.tableLayoutPanel1.Controls.Add(this.urlLabel, 0, 9);
+            this.tableLayoutPanel1.Controls.Add(this.panel1, 0, 14);
+            this.tableLayoutPanel1.Controls.Add(this.allPrintersCheckBox, 0, 13);
+            this.tableLayoutPanel1.Controls.Add(this.keepOpenCheckBox, 0, 12);
             this.tableLayoutPanel1.Name = "tableLayoutPanel1";
-            resources.ApplyResources((object)this.secondsLabel2, "secondsLabel2");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.secondsLabel2, 2);
+            resources.ApplyResources(this.secondsLabel2, "secondsLabel2");
+            this.tableLayoutPanel1.SetColumnSpan(this.secondsLabel2, 2);
             this.secondsLabel2.Name = "secondsLabel2";
-            resources.ApplyResources((object)this.pollingIntervalS3UpDown, "pollingIntervalS3UpDown");
+            resources.ApplyResources(this.pollingIntervalS3UpDown, "pollingIntervalS3UpDown");
             this.pollingIntervalS3UpDown.Maximum = new Decimal(new int[4]
             {
         99999,
@@ -418,66 +418,66 @@ namespace Dorveren.LN.Transfer.UI
         0
             });
             this.pollingIntervalS3UpDown.ValueChanged += new EventHandler(this.pollingIntervalS3UpDown_ValueChanged);
-            resources.ApplyResources((object)this.pollingIntervalS3Label, "pollingIntervalS3Label");
+            resources.ApplyResources(this.pollingIntervalS3Label, "pollingIntervalS3Label");
             this.pollingIntervalS3Label.Name = "pollingIntervalS3Label";
-            resources.ApplyResources((object)this.urlTextBox, "urlTextBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.urlTextBox, 3);
+            resources.ApplyResources(this.urlTextBox, "urlTextBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.urlTextBox, 3);
             this.urlTextBox.Name = "urlTextBox";
             this.urlTextBox.ReadOnly = true;
-            resources.ApplyResources((object)this.ionapiFileLabel, "ionapiFileLabel");
+            resources.ApplyResources(this.ionapiFileLabel, "ionapiFileLabel");
             this.ionapiFileLabel.Name = "ionapiFileLabel";
-            resources.ApplyResources((object)this.ionapiFileTextBox, "ionapiFileTextBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.ionapiFileTextBox, 2);
+            resources.ApplyResources(this.ionapiFileTextBox, "ionapiFileTextBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.ionapiFileTextBox, 2);
             this.ionapiFileTextBox.Name = "ionapiFileTextBox";
             this.ionapiFileTextBox.ReadOnly = true;
-            resources.ApplyResources((object)this.authenticationTypeLabel, "authenticationTypeLabel");
+            resources.ApplyResources(this.authenticationTypeLabel, "authenticationTypeLabel");
             this.authenticationTypeLabel.Name = "authenticationTypeLabel";
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.authenticationTypeComboBox, 3);
+            this.tableLayoutPanel1.SetColumnSpan(this.authenticationTypeComboBox, 3);
             this.authenticationTypeComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
             this.authenticationTypeComboBox.FormattingEnabled = true;
-            resources.ApplyResources((object)this.authenticationTypeComboBox, "authenticationTypeComboBox");
+            resources.ApplyResources(this.authenticationTypeComboBox, "authenticationTypeComboBox");
             this.authenticationTypeComboBox.Name = "authenticationTypeComboBox";
             this.authenticationTypeComboBox.SelectedValueChanged += new EventHandler(this.authenticationTypeComboBox_SelectedValueChanged);
-            resources.ApplyResources((object)this.browseButton, "browseButton");
+            resources.ApplyResources(this.browseButton, "browseButton");
             this.browseButton.Name = "browseButton";
             this.browseButton.UseVisualStyleBackColor = true;
             this.browseButton.Click += new EventHandler(this.browseButton_Click);
-            resources.ApplyResources((object)this.urlLabel, "urlLabel");
+            resources.ApplyResources(this.urlLabel, "urlLabel");
             this.urlLabel.Name = "urlLabel";
-            resources.ApplyResources((object)this.panel1, "panel1");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.panel1, 4);
-            this.panel1.Controls.Add((Control)this.uploadPrintersButton);
-            this.panel1.Controls.Add((Control)this.testButton);
-            this.panel1.Controls.Add((Control)this.saveButton);
-            this.panel1.Controls.Add((Control)this.revertButton);
+            resources.ApplyResources(this.panel1, "panel1");
+            this.tableLayoutPanel1.SetColumnSpan(this.panel1, 4);
+            this.panel1.Controls.Add(this.uploadPrintersButton);
+            this.panel1.Controls.Add(this.testButton);
+            this.panel1.Controls.Add(this.saveButton);
+            this.panel1.Controls.Add(this.revertButton);
             this.panel1.Name = "panel1";
-            resources.ApplyResources((object)this.uploadPrintersButton, "uploadPrintersButton");
+            resources.ApplyResources(this.uploadPrintersButton, "uploadPrintersButton");
             this.uploadPrintersButton.Name = "uploadPrintersButton";
             this.uploadPrintersButton.UseVisualStyleBackColor = true;
             this.uploadPrintersButton.Click += new EventHandler(this.uploadPrintersButton_Click);
-            resources.ApplyResources((object)this.testButton, "testButton");
+            resources.ApplyResources(this.testButton, "testButton");
             this.testButton.Name = "testButton";
             this.testButton.UseVisualStyleBackColor = true;
             this.testButton.Click += new EventHandler(this.testButton_Click);
-            resources.ApplyResources((object)this.saveButton, "saveButton");
+            resources.ApplyResources(this.saveButton, "saveButton");
             this.saveButton.Name = "saveButton";
             this.saveButton.UseVisualStyleBackColor = true;
             this.saveButton.Click += new EventHandler(this.saveButton_Click);
-            resources.ApplyResources((object)this.revertButton, "revertButton");
+            resources.ApplyResources(this.revertButton, "revertButton");
             this.revertButton.Name = "revertButton";
             this.revertButton.UseVisualStyleBackColor = true;
             this.revertButton.Click += new EventHandler(this.revertButton_Click);
-            resources.ApplyResources((object)this.keepOpenCheckBox, "keepOpenCheckBox");
-            this.tableLayoutPanel1.SetColumnSpan((Control)this.keepOpenCheckBox, 3);
+            resources.ApplyResources(this.keepOpenCheckBox, "keepOpenCheckBox");
+            this.tableLayoutPanel1.SetColumnSpan(this.keepOpenCheckBox, 3);
             this.keepOpenCheckBox.Name = "keepOpenCheckBox";
-            this.connectionFormToolTip.SetToolTip((Control)this.keepOpenCheckBox, resources.GetString("keepOpenCheckBox.ToolTip"));
+            this.connectionFormToolTip.SetToolTip(this.keepOpenCheckBox, resources.GetString("keepOpenCheckBox.ToolTip"));
             this.keepOpenCheckBox.UseVisualStyleBackColor = true;
             this.keepOpenCheckBox.CheckedChanged += new EventHandler(this.keepOpenCheckBox_CheckedChanged);
-            resources.ApplyResources((object)this.openIonapiFileDialog, "openIonapiFileDialog");
-            this.connectionFormToolTip.Tag = (object)"";
-            resources.ApplyResources((object)this, "$this");
+            resources.ApplyResources(this.openIonapiFileDialog, "openIonapiFileDialog");
+            this.connectionFormToolTip.Tag = "";
+            resources.ApplyResources(this, "$this");
             this.AutoScaleMode = AutoScaleMode.Font;
-            this.Controls.Add((Control)this.tableLayoutPanel1);
+            this.Controls.Add(this.tableLayoutPanel1);
             this.Name = nameof(ConnectionFormControl);
             this.Load += new EventHandler(this.ConnectionFormControl_Load);
             this.pollingIntervalUpDown.EndInit();
