@@ -98,8 +98,7 @@ namespace Dorveren.LN.Transfer
         public XmlNode GetXmlNode(string xpath)
         {
             XmlElement root = GetRootElement();
-            XmlNode xn = root.SelectSingleNode(xpath);
-            return xn;
+            return root.SelectSingleNode(xpath);
         }
 
         public void ClearRestart()

@@ -115,8 +115,7 @@ namespace Dorveren.LN.Transfer
         {
             string xpath = string.Format("./connection[@name='{0}']", connectionID);
             XmlNode connectionNode = config.GetXmlNode(xpath);
-            var agent = new ConnectionAgent(connectionID, connectionNode);
-            return agent;
+            return new ConnectionAgent(connectionID, connectionNode);
         }
 
         private bool disposed = false;

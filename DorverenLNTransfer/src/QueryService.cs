@@ -199,8 +199,7 @@ namespace Dorveren.LN.Transfer
             try
             {
                 LNFileTransferHandler fileTransfer = new LNFileTransferHandler(conn);
-                List<string> folders = fileTransfer.ListFoldersAsync(null, parentFolder).Result;
-                return folders;
+                return fileTransfer.ListFoldersAsync(null, parentFolder).Result;
             }
             catch (Exception ex)
             {

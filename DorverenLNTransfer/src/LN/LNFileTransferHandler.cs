@@ -520,8 +520,7 @@ namespace Dorveren.LN.Transfer.LN
             {
                 try
                 {
-                    string tempFilename = await MessageHandler.Connection.UploadFromStreamAsync(input);
-                    return tempFilename;
+                    return await MessageHandler.Connection.UploadFromStreamAsync(input);
                 }
                 catch (Exception e)
                 {
