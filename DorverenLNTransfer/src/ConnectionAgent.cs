@@ -520,12 +520,12 @@ namespace Dorveren.LN.Transfer
             handleAllPrinters = bool.TrueString.Equals(allPrinters, StringComparison.OrdinalIgnoreCase);
 
             // Given in seconds. A value that does not parse keeps the 5 s default.
-            string preriodS3 = ((XmlElement)connectionConfig).GetAttribute("pollingIntervalS3");
-            if (!String.IsNullOrEmpty(preriodS3))
+            string periodS3 = ((XmlElement)connectionConfig).GetAttribute("pollingIntervalS3");
+            if (!String.IsNullOrEmpty(periodS3))
             {
                     try
                     {
-                        int i = Int32.Parse(preriodS3);
+                        int i = Int32.Parse(periodS3);
                         sleepMillisS3 = i*1000;
                     }
                     catch (Exception ex)
@@ -533,14 +533,14 @@ namespace Dorveren.LN.Transfer
                         log.Warn(connectionID, "Unable to parse 'pollingIntervalS3' value", ex);
                     }
             }
-            string preriod = ((XmlElement) connectionConfig).GetAttribute("pollingInterval");
-            if (!String.IsNullOrEmpty(preriod))
+            string period = ((XmlElement) connectionConfig).GetAttribute("pollingInterval");
+            if (!String.IsNullOrEmpty(period))
             {
                 try
                 {
                     // Given in seconds and raised to the backend minimum. Example: "2" with a
                     // minimum of 5 gives sleepMillis = 5000.
-                    int i = Int32.Parse(preriod);
+                    int i = Int32.Parse(period);
                     int min = GetMinimumPollingInterval(connectionConfig);
 
                     if (i < min)
@@ -560,7 +560,7 @@ namespace Dorveren.LN.Transfer
             string keepOpenString = ((XmlElement)connectionConfig).GetAttribute("keepOpen");
             // For intervals up to 300 s the connection always stays open. Only longer intervals
             // honour keepOpen="false", which closes the backend connection while sleeping.
-            if (sleepMillis <= 300 * 1000)
+            if (sleepMillis <= Constants.KEEP_OPEN_THRESHOLD * 1000)
             {
                 keepOpen = true;
             }

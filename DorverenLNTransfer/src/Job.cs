@@ -17,12 +17,12 @@ namespace Dorveren.LN.Transfer
         public PostProcessResult(string errorMessage)
         {
             Success = false;
-            ErrorMesssage = errorMessage;
+            ErrorMessage = errorMessage;
         }
 
         public bool Success { get; set; }
 
-        public string ErrorMesssage { get; set; }
+        public string ErrorMessage { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -93,7 +93,7 @@ namespace Dorveren.LN.Transfer
                     // use it.
                     PostProcessResult ppResult = await (itemPrinter as IPostProcessor<PrintItem>).PostProcessAsync(item, new object[] { postProcessQueue });
                     if (!ppResult.Success)
-                        ErrorMessage = ppResult.ErrorMesssage;
+                        ErrorMessage = ppResult.ErrorMessage;
                     // Done is reported even after a post-processing error, but the error still
                     // counts toward the retry limit and this step starts again at Done.
                     nextStep = STEP_LN_DONE;

@@ -96,12 +96,12 @@ namespace Dorveren.LN.Transfer
 		{
 			XmlElement element = startElement.SelectSingleNode(relativeXpath) as XmlElement;
 			if (element != null) {
-				string atrributeValue = element.GetAttribute(attributeName);
+				string attributeValue = element.GetAttribute(attributeName);
 
 				// Values other than true/false (any case) fall through to the default rather than
 				// failing.
-				if (String.Equals(Boolean.TrueString, atrributeValue, StringComparison.InvariantCultureIgnoreCase)) return true;
-				if (String.Equals(Boolean.FalseString, atrributeValue, StringComparison.InvariantCultureIgnoreCase)) return false;
+				if (String.Equals(Boolean.TrueString, attributeValue, StringComparison.InvariantCultureIgnoreCase)) return true;
+				if (String.Equals(Boolean.FalseString, attributeValue, StringComparison.InvariantCultureIgnoreCase)) return false;
 			}
 			return defaultValue;
 		}

@@ -41,8 +41,8 @@ namespace Dorveren.LN.Transfer.UI
 
 		bool isEnabled = true;
 		bool useAllPrinters = false;
-		int pollingInterval = 60;
-		int pollingIntervalS3 = 5;
+		int pollingInterval = Constants.DEFAULT_INTERVAL;
+		int pollingIntervalS3 = Constants.DEFAULT_INTERVAL_S3;
 		string context = "LN";
 		bool keepOpen = true;
 
@@ -172,7 +172,7 @@ namespace Dorveren.LN.Transfer.UI
 				// keepOpen holds; only longer intervals let the stored flag through. SaveToXml
 				// writes keepOpen="true" through this getter, so a short interval always saves as
 				// keepOpen.
-				if (pollingInterval <= 300) {
+				if (pollingInterval <= Constants.KEEP_OPEN_THRESHOLD) {
 					return true;
 				} else {
 					return this.keepOpen;

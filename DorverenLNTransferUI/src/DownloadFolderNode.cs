@@ -17,8 +17,8 @@ namespace Dorveren.LN.Transfer.UI {
       //
       // Set icons for the node
       //
-      ImageIndex = 6;
-      SelectedImageIndex = 6;
+      ImageIndex = Constants.ICON_INDEX_DOWNLOAD_FOLDER;
+      SelectedImageIndex = Constants.ICON_INDEX_DOWNLOAD_FOLDER;
 
       FormViewDescription dataView = new FormViewDescription();
       dataView.DisplayName = "Download Folder Settings";

@@ -145,7 +145,7 @@ namespace Dorveren.LN.Transfer.UI
             int failed = 0;
             int succeeded = 0;
 
-            string failuresUNC = Path.Combine(shareUNC, "failures");
+            string failuresUNC = Path.Combine(shareUNC, Constants.FAILURES_FOLDER);
             DirectoryInfo failuresFolder = new DirectoryInfo(failuresUNC);
             QueryClient client = new QueryClient();
             try
@@ -323,7 +323,7 @@ namespace Dorveren.LN.Transfer.UI
         void UpdateFailuresControls()
         {
             FileShare share = ((FileShareNode)this.PrintDestinationNode).PrintDestination;
-            string failuresUNC = Path.Combine(share.UNCPath, "failures");
+            string failuresUNC = Path.Combine(share.UNCPath, Constants.FAILURES_FOLDER);
             DirectoryInfo failuresFolder = new DirectoryInfo(failuresUNC);
             int failures = failuresFolder.Exists ? failuresFolder.GetFiles().Length : 0;
 

@@ -78,7 +78,7 @@ namespace Dorveren.LN.Transfer.UI
             base.Initialize(fileShareConfig);
 
             this.ImageIndex =
-            this.SelectedImageIndex = 5;
+            this.SelectedImageIndex = Constants.ICON_INDEX_FILESHARE;
 
             // Set up the forms view
             FormViewDescription fileShareFormView = new FormViewDescription();

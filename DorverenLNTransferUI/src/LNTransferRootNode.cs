@@ -400,9 +400,9 @@ namespace Dorveren.LN.Transfer.UI
                 // rewriteConfigDocument drops the root's attributes as well as its children.
                 // Without this step a saved file would lose neverS3. needRestart is not carried
                 // over, so any Save clears a pending reload marker.
-                bool neverS31 = "true".Equals(this.configDoc.DocumentElement.GetAttribute("neverS3"));
+                bool neverS3 = "true".Equals(this.configDoc.DocumentElement.GetAttribute("neverS3"));
                 this.rewriteConfigDocument();
-                if (neverS31)
+                if (neverS3)
                 {
                     this.configDoc.DocumentElement.SetAttribute("neverS3", "true");
                 }

@@ -36,7 +36,7 @@ namespace Dorveren.LN.Transfer.UI
             base.Initialize(printerConfig);
 
             this.ImageIndex =
-            this.SelectedImageIndex = 2;
+            this.SelectedImageIndex = Constants.ICON_INDEX_PRINTER;
 
             // Set up the forms view
             FormViewDescription printerFormView = new FormViewDescription();

@@ -17,8 +17,8 @@ namespace Dorveren.LN.Transfer.UI {
       //
       // Set icons for the node
       //
-      ImageIndex = 7;
-      SelectedImageIndex = 7;
+      ImageIndex = Constants.ICON_INDEX_UPLOAD_FOLDER;
+      SelectedImageIndex = Constants.ICON_INDEX_UPLOAD_FOLDER;
 
       FormViewDescription dataView = new FormViewDescription();
       dataView.DisplayName = "Upload Folder Settings";

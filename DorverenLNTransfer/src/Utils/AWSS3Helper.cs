@@ -994,7 +994,7 @@ namespace Dorveren.LN.Transfer.Utils
         /// </summary>
         private static async Task<bool> DoUploadObjectAsync(LNMessageHandler lnMessageHandler, UploadFolder folder, string filePath, BucketType bucketType)
         {
-            string folder_new = GetRealFolder(lnMessageHandler, folder.TargetFolder);
+            string folderTarget = GetRealFolder(lnMessageHandler, folder.TargetFolder);
             bucketType = GetRealBucketType(folder.TargetFolder, bucketType);
             string s3bucket = GetS3BucketName(lnMessageHandler, bucketType);
             string kmsKeyId = GetKmsKeyID(lnMessageHandler);
@@ -1003,7 +1003,7 @@ namespace Dorveren.LN.Transfer.Utils
             {
                 return false;
             }
-            string s3key = GetS3Key(lnMessageHandler, bucketType) + "/" + folder_new + "/" + filePath;
+            string s3key = GetS3Key(lnMessageHandler, bucketType) + "/" + folderTarget + "/" + filePath;
             string sourcePath = Path.Combine(folder.SourceFolder, filePath);
             // A multipart upload needs at least one part, and a zero-length file would produce
             // none, so it is stored with a single empty PUT instead.
@@ -1378,8 +1378,7 @@ namespace Dorveren.LN.Transfer.Utils
                 Prefix = s3key + "/" + folder + "/" + parentFolder + "/",
                 Delimiter = "/"
             };
-            var matchingObjects = await listObjectsAsync(lnMessageHandler, request, bucketType, true);
-            return matchingObjects;
+            return await listObjectsAsync(lnMessageHandler, request, bucketType, true);
         }
 
         /// <summary>
