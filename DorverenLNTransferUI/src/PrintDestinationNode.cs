@@ -50,7 +50,7 @@ namespace Dorveren.LN.Transfer.UI
                 XmlNode isEnabledNode = config.Attributes.GetNamedItem("enabled");
                 // Enabling never adds the attribute: a missing attribute already reads as enabled,
                 // so only an existing one is rewritten.
-                if (value == true)
+                if (value)
                 {
                     if (isEnabledNode != null)
                     {

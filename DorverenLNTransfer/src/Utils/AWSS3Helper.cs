@@ -1323,7 +1323,7 @@ namespace Dorveren.LN.Transfer.Utils
         /// Best effort: errors are only logged, because an abort runs after the upload has already
         /// failed.
         /// </summary>
-        private static async Task AbortUploadAsync(LNMessageHandler lnMessagehandler, string bucketName, string key, string uploadId, BucketType bucketType)
+        private static async Task AbortUploadAsync(LNMessageHandler lnMessageHandler, string bucketName, string key, string uploadId, BucketType bucketType)
         {
             AbortMultipartUploadRequest abortMPURequest = new AbortMultipartUploadRequest
             {
@@ -1332,7 +1332,7 @@ namespace Dorveren.LN.Transfer.Utils
                 UploadId = uploadId
             };
             // Abort does not create a new task in the task queue so we don't wrap this in taskQueue.AddAsync()
-            ExpiringS3Client s3client = GetClient(lnMessagehandler, bucketType);
+            ExpiringS3Client s3client = GetClient(lnMessageHandler, bucketType);
             if (s3client == null)
             {
                 return;
@@ -1341,11 +1341,11 @@ namespace Dorveren.LN.Transfer.Utils
             {
                 s3client.StartBusy();
                 AbortMultipartUploadResponse abortResponse = await s3client.AbortMultipartUploadAsync(abortMPURequest);
-                log.DebugFormat(lnMessagehandler.Connection.ConnectionParameters.ConnectionName, "Abort multipart upload ended with status {0}", abortResponse.HttpStatusCode);
+                log.DebugFormat(lnMessageHandler.Connection.ConnectionParameters.ConnectionName, "Abort multipart upload ended with status {0}", abortResponse.HttpStatusCode);
             }
             catch (Exception ex)
             {
-                log.ErrorFormat(lnMessagehandler.Connection.ConnectionParameters.ConnectionName, "Abort multipart upload failed: {0}", ex.GetAllMessages());
+                log.ErrorFormat(lnMessageHandler.Connection.ConnectionParameters.ConnectionName, "Abort multipart upload failed: {0}", ex.GetAllMessages());
             }
             finally
             {
