@@ -504,10 +504,10 @@ namespace Dorveren.LN.Transfer
             connectionConfiguration = connectionConfig;
 
             // Reflect whether agent has to be started
-            string enabledAtts = ((XmlElement)connectionConfig).GetAttribute("enabled");
+            string enabled = ((XmlElement)connectionConfig).GetAttribute("enabled");
             // The agent is on unless the attribute is "false" in any letter case. A missing
             // attribute counts as enabled.
-            Enabled = !bool.FalseString.Equals(enabledAtts, StringComparison.OrdinalIgnoreCase);
+            Enabled = !bool.FalseString.Equals(enabled, StringComparison.OrdinalIgnoreCase);
 
             if (Enabled)
             {
