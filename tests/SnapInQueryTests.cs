@@ -149,6 +149,24 @@ namespace Dorveren.LN.Transfer.Tests
         }
 
         [Fact]
+        public void RetryFailuresRunsTheCommandOnEachFileOfTheFailuresFolder()
+        {
+            string share = TestSupport.NewFolder();
+            string output = TestSupport.NewFolder();
+            string failures = Path.Combine(share, "failures");
+            Directory.CreateDirectory(failures);
+            File.WriteAllText(Path.Combine(failures, "f1.txt"), "1");
+            File.WriteAllText(Path.Combine(failures, "f2.txt"), "2");
+            WithServiceAndLN("<fileShare path='" + share + "' command='/bin/cp $file " + output + "/' />", (console, ln) =>
+            {
+                Control form = console.Select(console.Node("A").Children.Single(c => c.DisplayName.StartsWith(share)));
+                Assert.Contains("2 files retried: 2 succeeded, 0 failed.", Answer(console, SnapInWindow.Find<Button>(form, "retryButton").PerformClick));
+                Assert.Equal(new[] { "f1.txt", "f2.txt" }, Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.Empty(Directory.GetFiles(failures));
+            });
+        }
+
+        [Fact]
         public void ADownloadFolderAddedAndTestedInTheSnapInIsRunByTheService()
         {
             WithServiceAndLN("", (console, ln) =>

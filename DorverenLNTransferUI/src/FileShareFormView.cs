@@ -310,7 +310,7 @@ namespace Dorveren.LN.Transfer.UI
                 try
                 {
                     watcher.Path = share.UNCPath;
-                    watcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.LastWrite | NotifyFilters.FileName;
+                    watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName;
                     watcher.EnableRaisingEvents = true;
                 }
                 catch
